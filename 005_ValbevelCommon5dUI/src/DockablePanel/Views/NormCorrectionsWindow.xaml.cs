@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+using Valbevel.Common5d.UI.UIConstants;
+
+namespace Valbevel.Common5d.UI.DockablePanel.Views
+{
+   /// <summary>Окно коррекций</summary>
+   public partial class NormCorrectionsWindow
+   {
+      /// <summary>
+      /// Loads the XAML markup; the window has no other code-behind logic.
+      /// </summary>
+      public NormCorrectionsWindow() => InitializeComponent();
+   }
+}

@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+using Valbevel.Common5d.UI.UIConstants;
+
+namespace Valbevel.Common5d.UI.DockablePanel.Views
+{
+   public partial class NormsPanel
+   {
+      /// <summary>
+      /// Loads the XAML markup, which hosts a single NormsProxyView.
+      /// </summary>
+      public NormsPanel() => InitializeComponent();
+   }
+}

@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+using Valbevel.Common5d.UI.UIConstants;
+
+namespace Valbevel.Common5d.UI.DockablePanel.Views
+{
+   public partial class NormsProxyView
+   {
+      /// <summary>
+      /// Loads the XAML markup: a toggle button above a ParamsView.
+      /// </summary>
+      public NormsProxyView() => InitializeComponent();
+   }
+}
