@@ -1,0 +1,40 @@
+using System.Windows;
+using System.Windows.Input;
+
+namespace Valbevel.CommonUI.Mvvm
+{
+    /// <summary>
+    /// View model that owns its window: the window is created with the view model as its
+    /// DataContext. ApplyCommand (OK, also bound to a double click) closes it as accepted when
+    /// CanApply allows; CancelCommand closes it as refused.
+    /// </summary>
+    public class BaseWindowViewModel<TWindow> : ObservableObject where TWindow : Window, new()
+    {
+        public TWindow View { get; }
+
+        public ICommand ApplyCommand { get; }
+
+        public ICommand CancelCommand { get; }
+
+        public BaseWindowViewModel()
+        {
+            // A double click reaches Execute without asking CanExecute first, so the condition is
+            // checked here too.
+            ApplyCommand = new RelayCommand(o => { if (CanApply(o)) Apply(); }, CanApply);
+            CancelCommand = new RelayCommand(o => View.DialogResult = false);
+            View = new TWindow { DataContext = this };
+        }
+
+        /// <summary>
+        /// Shows the window modally; true only when it was closed through Apply.
+        /// </summary>
+        public bool ShowDialog() => View.ShowDialog() == true;
+
+        protected virtual bool CanApply(object o) => true;
+
+        protected virtual void Apply()
+        {
+            View.DialogResult = true;
+        }
+    }
+}
