@@ -1,0 +1,18 @@
+using System;
+using System.Xml.Serialization;
+
+namespace Valbevel.Common5d.Norms.Specifications
+{
+    /// <summary>
+    /// Строка спецификации: the cell values in column order, joined by '¦'.
+    /// </summary>
+    [Serializable]
+    public class Row
+    {
+        [XmlAttribute]
+        public string Number { get; set; }
+
+        [XmlAttribute]
+        public string Value { get; set; }
+    }
+}
