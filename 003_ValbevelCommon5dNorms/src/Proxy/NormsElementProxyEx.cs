@@ -10,30 +10,30 @@ namespace Valbevel.Common5d.Norms.Proxy
     /// </summary>
     public class NormsElementProxyEx
     {
-        public List<NormsElementProxy> Elements { get; }
+        private readonly List<NormsElementProxy> _elements;
 
         public NormsElementProxyEx(List<NormsElementProxy> elements)
         {
-            Elements = elements?.Where(e => e != null).ToList() ?? new List<NormsElementProxy>();
+            _elements = elements?.Where(e => e != null).ToList() ?? new List<NormsElementProxy>();
         }
 
         /// <summary>
         /// The first estimate number of the object's proxies that is not blank, else null.
         /// </summary>
         public string EstimateNo =>
-            Elements.Select(e => e.EstimateNo).FirstOrDefault(n => !string.IsNullOrWhiteSpace(n));
+            _elements.Select(e => e.EstimateNo).FirstOrDefault(n => !string.IsNullOrWhiteSpace(n));
 
         /// <summary>
         /// Null when there is no proxy.
         /// </summary>
         public NormsElementProxy GetTopLevelElement()
         {
-            return Elements.FirstOrDefault();
+            return _elements.FirstOrDefault();
         }
 
         public List<NormsElementProxy> GetReinforcementElements()
         {
-            return Elements.Skip(1)
+            return _elements.Skip(1)
                 .Concat(GetTopLevelElement()?.Children ?? Enumerable.Empty<NormsElementProxy>())
                 .ToList();
         }

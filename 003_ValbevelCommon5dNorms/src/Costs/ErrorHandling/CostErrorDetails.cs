@@ -24,7 +24,7 @@ namespace Valbevel.Common5d.Costs.ErrorHandling
         /// </summary>
         public string ErrorReport()
         {
-            return Environment.NewLine + string.Join(Environment.NewLine, Errors);
+            return string.Join(Environment.NewLine, Errors);
         }
     }
 }
