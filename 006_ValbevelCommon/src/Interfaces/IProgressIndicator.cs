@@ -16,6 +16,9 @@ namespace Valbevel.Common.Interfaces
         /// <summary>One step done; throws OperationCanceledException once cancelled.</summary>
         void UpdateProgress();
 
+        /// <summary>One step done, then the next step's text; throws OperationCanceledException once cancelled.</summary>
+        void UpdateProgress(string process);
+
         /// <summary>One step done, without the cancellation check.</summary>
         void UpdateCurrentValue();
 

@@ -34,6 +34,27 @@ namespace Valbevel.Common.Xml
         }
 
         /// <summary>
+        /// The text with every character that an XML document cannot hold replaced by replacement;
+        /// null stays null.
+        /// </summary>
+        public static string ValidateXmlProperty(this string value, char replacement)
+        {
+            if (value == null)
+                return null;
+
+            var sb = new StringBuilder(value.Length);
+            for (var i = 0; i < value.Length; i++)
+            {
+                if (i + 1 < value.Length && XmlConvert.IsXmlSurrogatePair(value[i + 1], value[i]))
+                    sb.Append(value[i]).Append(value[++i]);
+                else
+                    sb.Append(XmlConvert.IsXmlChar(value[i]) ? value[i] : replacement);
+            }
+
+            return sb.ToString();
+        }
+
+        /// <summary>
         /// Deserializes xml with XmlSerializer; default(T) for empty or unreadable text.
         /// </summary>
         public static T DeserializeFromXml<T>(string xml)

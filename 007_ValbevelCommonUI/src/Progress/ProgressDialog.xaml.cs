@@ -52,6 +52,12 @@ namespace Valbevel.CommonUI.Progress
             UpdateCurrentValue();
         }
 
+        public void UpdateProgress(string process)
+        {
+            UpdateProgress();
+            CurrentProcess = process;
+        }
+
         public void UpdateCurrentValue()
         {
             Bar.Value++;
