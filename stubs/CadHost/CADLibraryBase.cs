@@ -173,6 +173,31 @@ namespace CADLibKernel
         public Dictionary<string, CLibParamCategoryInfo> GetParamCategoriesList() =>
             Store.ParamCategories.ToDictionary(c => c.ToUpper(), c => new CLibParamCategoryInfo { mstrName = c });
 
+        /// <summary>Adds the definition (name, caption, type, measure units, categories) and fills
+        /// its midParamDef. A parameter category that the library lacks is added with it.</summary>
+        public void AddParamDef(CLibParamDefInfo paramDef)
+        {
+            if (Store.FindParamDef(paramDef.mstrName) != null)
+                throw new InvalidOperationException($"Parameter \"{paramDef.mstrName}\" is defined.");
+            var categories = paramDef.mCategories.Select(c => c.mstrName).ToList();
+            foreach (var category in categories.Where(c => !Store.ParamCategories.Contains(c, StringComparer.OrdinalIgnoreCase)))
+                Store.ParamCategories.Add(category);
+            paramDef.midParamDef = ModelStore.NextId(Store.ParamDefs, p => p.Id);
+            Store.ParamDefs.Add(new ModelStore.ParamDef
+            {
+                Id = paramDef.midParamDef,
+                Name = paramDef.mstrName,
+                Caption = paramDef.mstrCaption,
+                Type = paramDef.midType,
+                MeasureUnit = paramDef.midMeasureUnit,
+                MeasureUnitBase = paramDef.midMeasureUnitBase,
+                DefaultValue = paramDef.mstrDefaultValue,
+                DefaultComment = paramDef.mstrDefaultValueComment,
+                Categories = categories,
+            });
+            Store.Save();
+        }
+
         public void DeleteParamDef(CLibParamDefInfo paramDef)
         {
             Store.ParamDefs.RemoveAll(p => p.Id == paramDef.midParamDef);
@@ -206,6 +231,18 @@ namespace CADLibKernel
             }
 
             return result;
+        }
+
+        /// <summary>Sets a value of the object with its comment; a null value removes it.</summary>
+        public void SetParameter(CLibObjectInfo obj, string paramName, string value, string comment)
+        {
+            SetParameter(obj, paramName, value);
+            var stored = Store.FindObject(obj.idObject);
+            if (value != null && stored.Values.TryGetValue(Store.FindParamDef(paramName).Id, out var existing))
+            {
+                existing.Comment = comment;
+                Store.Save();
+            }
         }
 
         /// <summary>Sets a value of the object; null removes it.</summary>

@@ -39,6 +39,7 @@ namespace CSProject3D
         private WorkGanttView mWorkGanttView;
         private WorkMgmtCtl3D mWorkMgmtCtl3D = new WorkMgmtCtl3D();
         public WorkMgmtAdapter WorkMgmtAdapter = new WorkMgmtAdapter();
+        private bool _selecting;
 
         public MainForm(CADLibrary library)
         {
@@ -58,6 +59,11 @@ namespace CSProject3D
 
             ShowObjects();
             loadWorkData();
+            _objects.SelectedIndexChanged += (s, e) =>
+            {
+                if (!_selecting)
+                    SelectionChanged?.Invoke(this, EventArgs.Empty);
+            };
             library.Store.Changed += (s, e) =>
             {
                 if (InvokeRequired)
@@ -69,6 +75,9 @@ namespace CSProject3D
 
         public LibDatabase UnmanagedDB { get; }
 
+        /// <summary>Raised once after each change of the host selection.</summary>
+        public event EventHandler SelectionChanged;
+
         /// <summary>Ids of the objects selected in the list.</summary>
         public int[] GetSelectedObjectIds() => _objects.Items.Cast<ListViewItem>().Where(i => i.Selected).Select(i => (int)i.Tag).ToArray();
 
@@ -76,9 +85,12 @@ namespace CSProject3D
         public void SetSelectedObjectIds(IEnumerable<int> objectIds)
         {
             var ids = new HashSet<int>(objectIds);
+            _selecting = true;
             foreach (ListViewItem item in _objects.Items)
                 item.Selected = ids.Contains((int)item.Tag);
+            _selecting = false;
             _objects.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Selected)?.EnsureVisible();
+            SelectionChanged?.Invoke(this, EventArgs.Empty);
         }
 
         private void ShowModel()
@@ -92,6 +104,7 @@ namespace CSProject3D
         {
             var store = _library.Store;
             var selected = new HashSet<int>(GetSelectedObjectIds());
+            _selecting = true;
             _objects.BeginUpdate();
             _objects.Items.Clear();
             foreach (var obj in store.Objects)
@@ -116,6 +129,9 @@ namespace CSProject3D
             }
 
             _objects.EndUpdate();
+            _selecting = false;
+            if (!selected.SetEquals(GetSelectedObjectIds()))
+                SelectionChanged?.Invoke(this, EventArgs.Empty);
             if (_library is CAD3DLibrary library3D)
                 library3D.ShownObjectIds = new HashSet<int>(store.Objects.Select(o => o.Id));
         }
