@@ -440,7 +440,7 @@ namespace CadLib5dPlugin
             {
                 try
                 {
-                    long objectId = this.Library.GetObjectIdByUID(objectUid);
+                    long objectId = this.Library.GetObjectIdByUID(objectUid, 0);
                     // IDs outside the positive int range are discarded, since object IDs elsewhere
                     // are int.
                     if (objectId > 0 && objectId <= int.MaxValue)

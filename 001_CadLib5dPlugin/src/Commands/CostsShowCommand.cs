@@ -9,6 +9,7 @@ using CadLib5dPlugin.CadLibUtils;
 using Valbevel.Common5d;
 using Valbevel.Common5d.Costs;
 using Valbevel.Common5d.UI.Costs;
+using Valbevel.CommonUI.Utils;
 using Serilog;
 using MessageBoxOptions = System.Windows.Forms.MessageBoxOptions;
 using MessageBox = System.Windows.Forms.MessageBox;

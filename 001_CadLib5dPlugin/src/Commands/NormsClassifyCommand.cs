@@ -26,7 +26,7 @@ namespace CadLib5dPlugin.Commands
 
         public Command5dResult Execute()
         {
-            CadLibExtensions.CadLib5dMediator cadLibMediator = new CadLibExtensions.CadLib5dMediator(_pluginForm.Library, _pluginForm.MainForm.UnmanagedDB);
+            CadLib5dMediator cadLibMediator = new CadLib5dMediator(_pluginForm.Library, _pluginForm.MainForm.UnmanagedDB);
             SelectionUtils selection = new SelectionUtils(cadLibMediator, _pluginForm.MainForm);
 
             List<CLibObjectInfo> selectedObjects = selection.GetSelectedObjects();

@@ -2,7 +2,6 @@ using System;
 using CADLibKernel;
 using CadLib5dPlugin.CadLibUtils;
 using CadLib5dPlugin.Norms;
-using CadLib5dPlugin.Settings.XmlSettings;
 using Valbevel.Common5d;
 using Valbevel.Common5d.Utils;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@
 using CADLib;
 using CADLibKernel;
 using Valbevel.Common;
-using Valbevel.Common.Error;
 using Valbevel.Common.Interfaces;
 using Valbevel.Common.Xml;
 using Valbevel.Common5d.Infrastructure.Database5d;
@@ -247,7 +246,7 @@ namespace CadLib5dPlugin.Norms
                         ProjectId = _cadLibMediator.GetDatabaseUid(),
                         DateTime = DateTime.Now,
                         UserName = Environment.MachineName + " # " + Environment.UserName,
-                        Type = RecordData5dType.Document,
+                        Type = RecordData5dType.InZip,
                         Description = description,
                         DataXml = base64Zip,
                     };
@@ -526,7 +525,7 @@ namespace CadLib5dPlugin.Norms
                         ProjectId = _cadLibMediator.GetDatabaseUid(),
                         DateTime = DateTime.Now,
                         UserName = Environment.MachineName + " # " + Environment.UserName,
-                        Type = RecordData5dType.Data,
+                        Type = RecordData5dType.IN,
                         Description = description,
                         DataXml = xml5d,
                     };

@@ -178,9 +178,9 @@ namespace CadLib5dPlugin.Norms
           
           // Any of the three ZIP package kinds holds hex-encoded archive bytes in DataXml, which
           // are written to a temp .zip so they can be unpacked like a file.
-          var isZipPackage = recData.Type == RecordData5dType.ZipArchivePackageMove
-            || recData.Type == RecordData5dType.ZipArchivePackageCopy
-            || recData.Type == RecordData5dType.ZipArchivePackageCopyOnly;
+          var isZipPackage = recData.Type == RecordData5dType.InZip
+            || recData.Type == RecordData5dType.OutZip
+            || recData.Type == RecordData5dType.OkZip;
           if (isZipPackage)
           {
             var tempZipPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".zip");
@@ -228,11 +228,11 @@ namespace CadLib5dPlugin.Norms
           progressDialog.ShowDialog();
 
           // The record type is changed only after a successful import. ZIP packages become
-          // ZipArchivePackageCopyOnly and all other records become WorkVersionPopulate.
+          // OkZip and all other records become OK.
           if (res == Command5dResult.Succeeded)
           {
             // запись в базу данных факта выгрузки норм
-            recData.Type = isZipPackage ? RecordData5dType.ZipArchivePackageCopyOnly : RecordData5dType.WorkVersionPopulate;
+            recData.Type = isZipPackage ? RecordData5dType.OkZip : RecordData5dType.OK;
             db.SaveChanges();
           }
         }
@@ -512,7 +512,7 @@ namespace CadLib5dPlugin.Norms
         SaveMetadata(doc5d);
 
         // По физическим объектам
-        var objectsByUid = _cadLibMediator.GetAllPhysicalObjects(recursive: true).ToDictionary(o => o.UID.ToString());
+        var objectsByUid = _cadLibMediator.GetAllPhysicalObjects(withChildren: true).ToDictionary(o => o.UID.ToString());
         
         // По 5д объектам
         var objects5dByLinkedObjectId = _cadLibMediator.Get5dObjectsByLinkedObjectId();

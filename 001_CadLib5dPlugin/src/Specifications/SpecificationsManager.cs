@@ -7,10 +7,8 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using CADLib;
-using CADLibrary.Models.Specifications;
 using CADLibKernel;
 using Valbevel.Common.Utils;
-using Valbevel.Common5d.Infrastructure.Service.Norms.Specifications;
 using Serilog;
 
 /// <summary>

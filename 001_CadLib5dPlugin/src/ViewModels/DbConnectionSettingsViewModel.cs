@@ -49,7 +49,7 @@ namespace CadLib5dPlugin.ViewModels
             }
         }
 
-        private Database5dAuthenticationType _authenticationType = Database5dAuthenticationType.SqlAuth;
+        private Database5dAuthenticationType _authenticationType = Database5dAuthenticationType.AuthDb;
 
         public Database5dAuthenticationType AuthenticationType
         {
@@ -75,7 +75,7 @@ namespace CadLib5dPlugin.ViewModels
             {
                 // Each list is created and filled once, on first read for its database type; later
                 // reads return the same collection while it fills.
-                if (DbType == Database5dType.MsSqlDatabase)
+                if (DbType == Database5dType.MsSql)
                 {
                     lock (ServersLock)
                     {
@@ -152,10 +152,10 @@ namespace CadLib5dPlugin.ViewModels
         {
             // Keeps a separate name per authentication mode so switching modes does not overwrite
             // the other value.
-            get => AuthenticationType == Database5dAuthenticationType.WindowsNtAuth ? _winUserName : _dbUserName;
+            get => AuthenticationType == Database5dAuthenticationType.AuthWin ? _winUserName : _dbUserName;
             set
             {
-                if (AuthenticationType == Database5dAuthenticationType.WindowsNtAuth ? Set(ref _winUserName, value) : Set(ref _dbUserName, value))
+                if (AuthenticationType == Database5dAuthenticationType.AuthWin ? Set(ref _winUserName, value) : Set(ref _dbUserName, value))
                 {
                     OnPropertyChanged(nameof(IsValid));
                 }
@@ -182,20 +182,20 @@ namespace CadLib5dPlugin.ViewModels
         {
             get
             {
-                // Without NormDB interop, a server ending in ".sdf" needs no credentials;
+                // Without File interop, a server ending in ".sdf" needs no credentials;
                 // otherwise a server is required, plus a user name and non-empty password unless
                 // Windows authentication is used.
-                if (Interop5dType != NormsInteropType.NormDB)
+                if (Interop5dType != NormsInteropType.File)
                 {
                     if (string.IsNullOrEmpty(Server) || !Server.EndsWith(".sdf"))
                     {
                         return !string.IsNullOrEmpty(Server) &&
-                               (AuthenticationType == Database5dAuthenticationType.WindowsNtAuth ||
+                               (AuthenticationType == Database5dAuthenticationType.AuthWin ||
                                 !string.IsNullOrEmpty(UserName) && Password?.Length > 0);
                     }
                 }
 
-                // With NormDB interop the settings always count as valid.
+                // With File interop the settings always count as valid.
                 return true;
             }
         }
@@ -237,8 +237,8 @@ namespace CadLib5dPlugin.ViewModels
                     case "driver":
                         // ReSharper disable once PossibleNullReferenceException
                         DbType = pair.Last().IndexOf("PostgreSQL", StringComparison.InvariantCultureIgnoreCase) >= 0
-                                     ? Database5dType.PostgreSqlDatabase
-                                     : Database5dType.MsSqlDatabase;
+                                     ? Database5dType.Postgres
+                                     : Database5dType.MsSql;
                         break;
                     case "server":
                         Server = pair.Last().Trim();
@@ -249,8 +249,8 @@ namespace CadLib5dPlugin.ViewModels
                         // field.
                         var name = UserName;
                         AuthenticationType = pair.Last().Trim().ToLower() == "true"
-                                                 ? Database5dAuthenticationType.WindowsNtAuth
-                                                 : Database5dAuthenticationType.SqlAuth;
+                                                 ? Database5dAuthenticationType.AuthWin
+                                                 : Database5dAuthenticationType.AuthDb;
                         if (!string.IsNullOrEmpty(name))
                             UserName = name;
                         break;
@@ -287,12 +287,12 @@ namespace CadLib5dPlugin.ViewModels
             encrPwd = null;
             var cs = new StringBuilder();
             cs.Append($"Server={Server};");
-            if (DbType == Database5dType.PostgreSqlDatabase)
+            if (DbType == Database5dType.Postgres)
                 cs.Append($"Port={Port};");
 
             cs.Append($"Database={Database5dConstants.Database5dName};");
             cs.Append($"Uid={UserName};");
-            if (AuthenticationType == Database5dAuthenticationType.WindowsNtAuth)
+            if (AuthenticationType == Database5dAuthenticationType.AuthWin)
             {
                 cs.Append("Integrated Security=true;");
             }
@@ -311,7 +311,7 @@ namespace CadLib5dPlugin.ViewModels
 
         private void LoadServersAsync()
         {
-            if (DbType == Database5dType.MsSqlDatabase)
+            if (DbType == Database5dType.MsSql)
             {
                 LoadMsSqlServersAsync();
                 return;
@@ -384,8 +384,8 @@ namespace CadLib5dPlugin.ViewModels
 
         private bool CanCheckConnection()
         {
-            // Checking is disabled for NormDB interop even though IsValid is then true.
-            return Interop5dType != NormsInteropType.NormDB && IsValid;
+            // Checking is disabled for File interop even though IsValid is then true.
+            return Interop5dType != NormsInteropType.File && IsValid;
         }
 
         #endregion

@@ -32,11 +32,11 @@ namespace CadLib5dPlugin.ViewModels
 
             public static RecordData5dType ParseType(string typeString)
             {
-                // Parses case-insensitively; an unrecognised string maps to Unknown instead of
+                // Parses case-insensitively; an unrecognised string maps to Invalid instead of
                 // throwing.
                 return Enum.TryParse(typeString, true, out RecordData5dType type)
                     ? type
-                    : RecordData5dType.Unknown;
+                    : RecordData5dType.Invalid;
             }
         }
 
@@ -57,11 +57,11 @@ namespace CadLib5dPlugin.ViewModels
         {
             switch (type)
             {
-                case RecordData5dType.LoadCategoryProject:
+                case RecordData5dType.InZip:
                     return "из проекта (zip)";
-                case RecordData5dType.EstimateProjectData:
+                case RecordData5dType.OutZip:
                     return "от сметчика (zip)";
-                case RecordData5dType.LoadLocalStatisticProject:
+                case RecordData5dType.OkZip:
                     return "загружено в проект (zip)";
                 default:
                     // Для всех остальных типов возвращаем Description как есть
@@ -79,19 +79,19 @@ namespace CadLib5dPlugin.ViewModels
         {
             get
             {
-                // Unknown means no filter. Each of three base types also matches its zip-based
-                // counterpart, e.g. ProjectData also shows LoadCategoryProject.
-                if (RecordTypeFilter == RecordData5dType.Unknown) //все таблицы
+                // Invalid means no filter. Each of three base types also matches its zip-based
+                // counterpart, e.g. IN also shows InZip.
+                if (RecordTypeFilter == RecordData5dType.Invalid) //все таблицы
                     return RecordData;
 
                 var filterTypes = new List<RecordData5dType> { RecordTypeFilter };
 
-                if (RecordTypeFilter == RecordData5dType.EstimateByUser)
-                    filterTypes.Add(RecordData5dType.EstimateProjectData);
-                if (RecordTypeFilter == RecordData5dType.ProjectData)
-                    filterTypes.Add(RecordData5dType.LoadCategoryProject);
-                if (RecordTypeFilter == RecordData5dType.LoadLocalStatistic)
-                    filterTypes.Add(RecordData5dType.LoadLocalStatisticProject);
+                if (RecordTypeFilter == RecordData5dType.OUT)
+                    filterTypes.Add(RecordData5dType.OutZip);
+                if (RecordTypeFilter == RecordData5dType.IN)
+                    filterTypes.Add(RecordData5dType.InZip);
+                if (RecordTypeFilter == RecordData5dType.OK)
+                    filterTypes.Add(RecordData5dType.OkZip);
 
                 // Builds a new collection on each read, so the filtered view holds a snapshot of
                 // RecordData.

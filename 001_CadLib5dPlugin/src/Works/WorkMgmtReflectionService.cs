@@ -1331,7 +1331,7 @@ namespace CadLib5dPlugin.Works
                     continue;
                 }
 
-                var result = ReflectionHelper.TryInvoke(method, _model);
+                var result = ReflectionHelper.TryInvoke(method, _model, null);
                 foreach (var item in ReflectionHelper.AsEnumerable(result))
                 {
                     AddAttribute(attributes, item);
