@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Valbevel.CommonUI.Mvvm;
-using Valbevel.CommonUI.InfoMessage;
-using Valbevel.CommonUI.Pipes.PipeCommandHandlers;
 using Valbevel.Common5d.Norms;
 using Valbevel.Common5d.UI.DockablePanel.Views;
 

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Valbevel.Common5d.UI.UIConstants;
 
 namespace Valbevel.Common5d.UI.DockablePanel.Views
 {

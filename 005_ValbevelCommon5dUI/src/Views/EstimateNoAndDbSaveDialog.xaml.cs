@@ -1,0 +1,26 @@
+using System.Windows;
+
+namespace Valbevel.Common5d.UI.Views
+{
+   /// <summary>
+   /// Asks for the estimate number and a description of the record saved to the 5D database; set
+   /// EstimateNo before showing it to offer a value. OK gives true, Cancel or closing gives false.
+   /// </summary>
+   public partial class EstimateNoAndDbSaveDialog : Window
+   {
+      public string EstimateNo { get; set; }
+
+      public string Description { get; set; }
+
+      public EstimateNoAndDbSaveDialog()
+      {
+         InitializeComponent();
+         DataContext = this;
+      }
+
+      private void OnOkClick(object sender, RoutedEventArgs e)
+      {
+         DialogResult = true;
+      }
+   }
+}
