@@ -4,13 +4,15 @@ using System.Windows.Input;
 namespace Valbevel.CommonUI.Mvvm
 {
     /// <summary>
-    /// View model that owns its window: the window is created with the view model as its
-    /// DataContext. ApplyCommand (OK, also bound to a double click) closes it as accepted when
+    /// View model that owns its window: the window is created on first use, once the derived view
+    /// model has set its properties, with the view model as its DataContext. ApplyCommand (OK, also bound to a double click) closes it as accepted when
     /// CanApply allows; CancelCommand closes it as refused.
     /// </summary>
     public class BaseWindowViewModel<TWindow> : ObservableObject where TWindow : Window, new()
     {
-        public TWindow View { get; }
+        private TWindow _view;
+
+        public TWindow View => _view ??= new TWindow { DataContext = this };
 
         public ICommand ApplyCommand { get; }
 
@@ -22,7 +24,6 @@ namespace Valbevel.CommonUI.Mvvm
             // checked here too.
             ApplyCommand = new RelayCommand(o => { if (CanApply(o)) Apply(); }, CanApply);
             CancelCommand = new RelayCommand(o => View.DialogResult = false);
-            View = new TWindow { DataContext = this };
         }
 
         /// <summary>
