@@ -18,6 +18,7 @@ using Serilog.Events;
 using Valbevel.Common.Logging;
 using Valbevel.Common5d.Infrastructure.Enums;
 using Valbevel.Common5d.Norms.Proxy;
+using Valbevel.Common5d.UI.DockablePanel.ViewModels;
 using Valbevel.Common5d.UI.ViewModels;
 using Valbevel.CommonUI.Utils;
 using Resources = CadLib5dPlugin.Properties.Resources;
@@ -263,21 +264,30 @@ namespace CadLib5dPlugin
         {
             try
             {
-                var mediator = CreateMediator();
-                var selectedObjects = new SelectionUtils(mediator, MainForm).GetSelectedObjects();
-                var norms = mediator.Get5dObjectsEx(selectedObjects)
-                    .Select(obj5d => obj5d.GetNorms())
-                    .Where(proxy => proxy != null)
-                    .Select(proxy => new NormsElementProxyEx(new List<NormsElementProxy> { proxy }))
-                    .ToList();
-                if (XmlSettings.Settings.ModelStudioNorms)
-                    norms.AddRange(mediator.GetNormsFromModelStudioFromObjects(selectedObjects));
-                ((NormsDockForm)_normsDockForm).ViewModel.Update(norms, selectedObjects.Count, mediator.GetClassificatorValuesFromObjects(selectedObjects));
+                UpdateNormsPanel(((NormsDockForm)_normsDockForm).ViewModel);
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "Norms panel update failed");
             }
+        }
+
+        /// <summary>
+        /// Feeds the panel's view model with the norms and classification values of the host's
+        /// selection.
+        /// </summary>
+        internal void UpdateNormsPanel(NormsPanelViewModel viewModel)
+        {
+            var mediator = CreateMediator();
+            var selectedObjects = new SelectionUtils(mediator, MainForm).GetSelectedObjects();
+            var norms = mediator.Get5dObjectsEx(selectedObjects)
+                .Select(obj5d => obj5d.GetNorms())
+                .Where(proxy => proxy != null)
+                .Select(proxy => new NormsElementProxyEx(new List<NormsElementProxy> { proxy }))
+                .ToList();
+            if (XmlSettings.Settings.ModelStudioNorms)
+                norms.AddRange(mediator.GetNormsFromModelStudioFromObjects(selectedObjects));
+            viewModel.Update(norms, selectedObjects.Count, mediator.GetClassificatorValuesFromObjects(selectedObjects));
         }
 
         /// <summary>
