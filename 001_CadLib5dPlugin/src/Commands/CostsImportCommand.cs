@@ -25,7 +25,7 @@ namespace CadLib5dPlugin.Commands
     {
         private CadLib5dPluginForm _pluginForm;
 
-        public string DisplayName => "Удалить сметные показатели";
+        public string DisplayName => "Загрузить сметные показатели";
 
         public CostsImportCommand(CadLib5dPluginForm pluginForm)
         {
