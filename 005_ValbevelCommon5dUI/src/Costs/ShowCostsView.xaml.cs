@@ -15,8 +15,8 @@ namespace Valbevel.Common5d.UI.Costs
     {
       InitializeComponent();
 
-      DataContext = this;
       Costs = costsSummary;
+      DataContext = this;
     }
 
     /// <summary>
