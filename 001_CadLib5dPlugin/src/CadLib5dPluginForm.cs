@@ -291,8 +291,9 @@ namespace CadLib5dPlugin
         }
 
         /// <summary>
-        /// The user maps the indicators gathered from the elements to work-schedule columns; the
-        /// mappings are saved for the next transfer.
+        /// The user maps the indicators gathered from the elements to work-schedule columns: the
+        /// saved mappings and the schedule's own 5D_Smeta_ columns are offered; on OK the schedule
+        /// takes them on.
         /// </summary>
         private Command5dResult TransferCostsToWorkSchedule()
         {
@@ -302,17 +303,79 @@ namespace CadLib5dPlugin
                 return Command5dResult.Cancelled;
             }
 
+            var service = new WorkMgmtReflectionService(MainForm);
             var costs = WorkScheduleCostsProvider.CollectObjectCosts(CreateMediator());
             var indicators = WorkScheduleCostIndicator.BuildAvailable(costs.Select(c => c.Norms));
-            using (var dialog = new WorkScheduleTransferDialog(XmlSettings.LoadWorkScheduleCostMappings(), indicators))
+            var mappings = XmlSettings.LoadWorkScheduleCostMappings();
+            mappings.AddRange(service.GetCustomColumns().Where(c => c.IsManaged && !mappings.Any(m => IsColumnOf(m, c)))
+                .Select(c => new WorkScheduleCostMappingSetting { Caption = c.Caption, SysName = c.SysName, Type = c.Type }));
+            using (var dialog = new WorkScheduleTransferDialog(mappings, indicators))
             {
                 if (dialog.ShowDialog(this) != DialogResult.OK)
                     return Command5dResult.Cancelled;
-                XmlSettings.SaveWorkScheduleCostMappings(dialog.GetMappings());
+                TransferCosts(service, Library, costs, dialog.GetMappings());
             }
 
             return Command5dResult.Succeeded;
         }
+
+        /// <summary>
+        /// The 5D_Smeta_ columns no mapping keeps are deleted; a mapping adds its missing column and
+        /// renames one of another caption. Each work gets, in each mapping with indicators, the sum
+        /// (numbers) or the distinct texts of its elements' indicators, or an emptied cell when they
+        /// have none. The view is refreshed and the mappings are saved for the next transfer.
+        /// </summary>
+        internal static void TransferCosts(WorkMgmtReflectionService service, CADLibrary library,
+            List<WorkScheduleObjectCosts> costs, List<WorkScheduleCostMappingSetting> mappings)
+        {
+            var columns = service.GetCustomColumns();
+            foreach (var column in columns.Where(c => c.IsManaged && !mappings.Any(m => IsColumnOf(m, c))))
+                service.DeleteCustomColumn(column);
+            foreach (var mapping in mappings)
+            {
+                var column = columns.FirstOrDefault(c => IsColumnOf(mapping, c));
+                if (column == null)
+                    service.AddCustomColumn(mapping.SysName, mapping.Caption, mapping.Type);
+                else if (column.Caption != mapping.Caption)
+                    service.UpdateCustomColumn(column, mapping.SysName, mapping.Caption);
+            }
+
+            columns = service.GetCustomColumns();
+            var normsById = costs.ToLookup(c => library.GetObjectIdByUID(c.ObjectUid, 0), c => c.Norms);
+            foreach (var work in service.GetWorks())
+            {
+                var norms = work.ObjectIds.SelectMany(id => normsById[id]).ToList();
+                foreach (var mapping in mappings.Where(m => m.CostNames.Any()))
+                {
+                    object value = null;
+                    if (mapping.Type == WorkScheduleColumnType.Number)
+                    {
+                        foreach (var proxy in norms)
+                            foreach (var name in mapping.CostNames)
+                                if (WorkScheduleCostIndicator.TryGetNumericValue(proxy, name, out var number))
+                                    value = (double)(value ?? 0d) + number;
+                    }
+                    else
+                    {
+                        var texts = norms.SelectMany(proxy => mapping.CostNames.SelectMany(name => WorkScheduleCostIndicator.GetTextValues(proxy, name)))
+                            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                        value = texts.Any() ? string.Join("; ", texts) : null;
+                    }
+
+                    var target = columns.First(c => IsColumnOf(mapping, c));
+                    if (value == null)
+                        service.ClearCustomValue(work, target);
+                    else
+                        service.UpdateCustomValue(work, target, value);
+                }
+            }
+
+            service.Refresh();
+            XmlSettings.SaveWorkScheduleCostMappings(mappings);
+        }
+
+        private static bool IsColumnOf(WorkScheduleCostMappingSetting mapping, WorkScheduleColumnInfo column) =>
+            string.Equals(mapping.SysName, column.SysName, StringComparison.OrdinalIgnoreCase);
 
         private Command5dResult AddEstimatedCostColumn()
         {

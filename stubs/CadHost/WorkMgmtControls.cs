@@ -15,6 +15,8 @@ namespace CADLib.Controls.WorkMgmt
         /// <summary>The custom attribute's identity, or "X__SYSTEM" for a built-in column.</summary>
         public string Identity { get; set; }
         public AttrType DataType { get; set; }
+        /// <summary>A hidden column is shown with no width; it stays hidden when the columns are rebuilt.</summary>
+        public bool Visible { get; set; } = true;
     }
 
     /// <summary>The table of works of the current project: its columns and rows.</summary>
@@ -50,6 +52,8 @@ namespace CADLib.Controls.WorkMgmt
             };
             columns.AddRange(CurrentProject.CustomAttributes.Select(a =>
                 new WorkColumn { Name = a.Caption, Identity = a.Identity.ToString(), DataType = a.DataType }));
+            foreach (var column in columns)
+                column.Visible = Columns.FirstOrDefault(c => c.Identity == column.Identity)?.Visible ?? true;
             Columns = columns;
         }
 
@@ -83,6 +87,12 @@ namespace CADLib.Controls.WorkMgmt
 
         public WorkGanttView View => _owner.View;
 
+        /// <summary>The view's columns, as the chart shows them.</summary>
+        public List<WorkColumn> Columns => View?.Columns;
+
+        /// <summary>The cell last clicked in the table; null before any click.</summary>
+        public Gantt.CellLocation CurrentCell { get; set; }
+
         public void Invalidate() => _owner.Invalidate();
 
         public void Refresh() => _owner.Refresh();
@@ -94,12 +104,18 @@ namespace CADLib.Controls.WorkMgmt
     public class WorkMgmtControl : UserControl
     {
         private readonly ListView _list = new ListView { Dock = DockStyle.Fill, View = System.Windows.Forms.View.Details, FullRowSelect = true };
-        private GanttChart ganttChart1;
+        public readonly GanttChart ganttChart1;
 
         public WorkMgmtControl()
         {
             ganttChart1 = new GanttChart(this);
             Controls.Add(_list);
+            _list.MouseClick += (s, e) =>
+            {
+                var hit = _list.HitTest(e.Location);
+                if (hit.Item != null && hit.SubItem != null)
+                    ganttChart1.CurrentCell = new Gantt.CellLocation { Column = hit.Item.SubItems.IndexOf(hit.SubItem), Row = hit.Item.Index };
+            };
         }
 
         public WorkGanttView View { get; private set; }
@@ -118,7 +134,7 @@ namespace CADLib.Controls.WorkMgmt
             if (View != null)
             {
                 foreach (var column in View.Columns)
-                    _list.Columns.Add(column.Name, column.Identity == "Name__SYSTEM" ? 240 : 120);
+                    _list.Columns.Add(column.Name, !column.Visible ? 0 : column.Identity == "Name__SYSTEM" ? 240 : 120);
                 for (var row = 0; View.RowExists(row); row++)
                 {
                     var work = View.GetWork(row);
@@ -130,6 +146,21 @@ namespace CADLib.Controls.WorkMgmt
             base.Refresh();
         }
 
-        public void ResetMaximumColumnWidths() => _list.AutoResizeColumns(ColumnHeaderAutoResizeStyle.HeaderSize);
+        public void ResetMaximumColumnWidths()
+        {
+            foreach (ColumnHeader header in _list.Columns)
+                if (View.Columns[header.Index].Visible)
+                    header.AutoResize(ColumnHeaderAutoResizeStyle.HeaderSize);
+        }
+    }
+}
+
+namespace Gantt
+{
+    /// <summary>A cell of the works table: its column and row.</summary>
+    public class CellLocation
+    {
+        public int Column { get; set; }
+        public int Row { get; set; }
     }
 }

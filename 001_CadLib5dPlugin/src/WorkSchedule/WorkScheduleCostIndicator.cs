@@ -530,9 +530,8 @@ namespace CadLib5dPlugin.WorkSchedule
 
         /// <summary>
         /// Tries invariant culture first, then with commas turned into points, then the current
-        /// culture. Example: "1234.5" passes the first try and "12,5" the second as 12.5. With
-        /// thousands allowed, "1,234" passes the first try as 1234, not 1.234. Blank input returns
-        /// false with 0.
+        /// culture. Example: "1234.5" passes the first try and "12,5" the second as 12.5; a comma
+        /// is a decimal separator, so "1,234" gives 1.234. Blank input returns false with 0.
         /// </summary>
         private static bool TryParse(string raw, out double value)
         {
@@ -542,7 +541,7 @@ namespace CadLib5dPlugin.WorkSchedule
 
             if (double.TryParse(raw, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
                                       NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint |
-                                      NumberStyles.AllowThousands | NumberStyles.AllowExponent,
+                                      NumberStyles.AllowExponent,
                 CultureInfo.InvariantCulture, out value))
             {
                 return true;

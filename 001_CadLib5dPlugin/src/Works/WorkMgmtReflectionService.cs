@@ -259,14 +259,11 @@ namespace CadLib5dPlugin.Works
                 if (rowCount > 0)
                 {
                     progress.MaxValue = rowCount;
-                    if (progress is ProgressDialog progressDialog)
-                    {
-                        progressDialog.IsIndeterminate = false;
-                    }
+                    SetIndeterminate(progress, false);
                 }
-                else if (progress is ProgressDialog progressDialog)
+                else
                 {
-                    progressDialog.IsIndeterminate = true;
+                    SetIndeterminate(progress, true);
                 }
             }
 
@@ -318,6 +315,15 @@ namespace CadLib5dPlugin.Works
             }
 
             return result;
+        }
+
+        // Apart from the scans: a method naming the WPF dialog does not compile under Mono (no WPF).
+        private static void SetIndeterminate(IProgressIndicator progress, bool value)
+        {
+            if (progress is ProgressDialog progressDialog)
+            {
+                progressDialog.IsIndeterminate = value;
+            }
         }
 
         /// <summary>
@@ -1490,10 +1496,7 @@ namespace CadLib5dPlugin.Works
                 if (hasKnownCount)
                 {
                     progress.MaxValue = totalCount;
-                    if (progress is ProgressDialog progressDialog)
-                    {
-                        progressDialog.IsIndeterminate = false;
-                    }
+                    SetIndeterminate(progress, false);
                 }
             }
 
