@@ -260,6 +260,8 @@ namespace CadLib5dPlugin
         public List<CLibObjectInfo> Get5dIgnoredObjects()
         {
             var filterList = CreateIgnored5dFilter();
+            if (filterList == null)
+                return new List<CLibObjectInfo>();
             var filter = Library.CreateFilter(filterList);
             return Library.GetObjectsList(filter);
         }
@@ -488,9 +490,10 @@ namespace CadLib5dPlugin
         // возвращаем нормы конструктива, у которых Norms 5d IGNORE установлено в 1
         public IEnumerable<CLibObjectInfo> GetIgnoredModelStuidoObjects()
         {
-            // Returns null when the ignore parameter is not defined, and CreateFilter then
-            // receives null.
+            // Null when the ignore parameter is not defined: then nothing is ignored.
             var filterList = CreateIgnoredObjectsWithModelStudioNormsFilter();
+            if (filterList == null)
+                return new List<CLibObjectInfo>();
             var filter = Library.CreateFilter(filterList, true);
             return Library.GetObjectsList(filter);
         }
@@ -885,9 +888,10 @@ namespace CadLib5dPlugin
 
         public List<CLibFilterItem> CreateIgnored5dFilter()
         {
-            // Unlike the other filters, this one does not check whether the definition is null,
-            // and midParamDef throws when the ignore parameter has never been created.
+            // Null when the ignore parameter has never been created.
             var norms5dIgnoreParamDef = Library.GetParamDef(Constants.Norms5dIgnoreParamName);
+            if (norms5dIgnoreParamDef == null)
+                return null;
 
             return new List<CLibFilterItem>
             {

@@ -77,13 +77,9 @@ namespace CadLib5dPlugin.Commands
                     return Command5dResult.Failed;
                 }
 
-                // Lazy: each UID is looked up again every time ids is enumerated. UIDs not in this
-                // project are not filtered out, so any call that returns IDs makes the result
-                // non-empty.
-                IEnumerable<int> ids = uids.Select(id => (int)_pluginForm.Library.GetObjectIdByUID(id.ToString(), 0));
+                // UIDs not in this project are left out.
+                IEnumerable<int> ids = uids.Select(id => (int)_pluginForm.Library.GetObjectIdByUID(id.ToString(), 0)).Where(id => id > 0).ToList();
 
-                // ids holds one entry per UID, and uids is known to be non-empty here, so this
-                // branch is never taken.
                 if (!ids.Any())
                 {
                     Log.Error($"Идентификаторы из файла {fDialog.FileName} не найдены");
@@ -96,7 +92,7 @@ namespace CadLib5dPlugin.Commands
             }
             catch (Exception ex)
             {
-                Log.Error(ex, "SelectExcluded failed");
+                Log.Error(ex, "SelectFromFile failed");
                 throw;
             }
 

@@ -52,8 +52,13 @@ namespace CadLib5dPlugin.Commands
                 var sourceObjects = GetSourceObjects(true);
                 IEnumerable<int> objectIds = _cadLibMediator.GetObjectIdsWithoutNorms(sourceObjects).ToList();
 
+                // When model-studio norms are on, their norm objects and the roots that carry them
+                // (ignored ones too, as for 5D norms) have norms.
                 if (CadLib5dPlugin.Settings.XmlSettings.Settings.ModelStudioNorms)
-                    objectIds = objectIds.Union(_cadLibMediator.GetModelStudioRootObjectIdsWithoutNorms(sourceObjects));
+                {
+                    var msNormObjects = _cadLibMediator.GetModelStudioObjectsWithNorms(sourceObjects, true).ToList();
+                    objectIds = objectIds.Except(msNormObjects.Select(obj => obj.idObject)).Except(msNormObjects.Select(obj => obj.idParentObject));
+                }
 
                 if (!objectIds.Any())
                 {

@@ -166,6 +166,7 @@ public class ClassificationWindowViewModel : BaseWindowViewModel<ClassificationW
       // the old tree.
       Items = null;              // Важно передёрнуть классификацию
       NameFilter = string.Empty;
+      _classificator = null;     // the same file chosen again is read again
       Classificator = dlg.FileName;
    }
 
