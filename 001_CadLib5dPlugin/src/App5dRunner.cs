@@ -8,13 +8,11 @@ using Valbevel.Common5d.Utils;
 namespace CadLib5dPlugin
 {
     /// <summary>
-    /// Starts the estimating application, found as App5dExeName in its folder (the registry's
-    /// ServerPath), with a 5D XML file handed to it or with none.
+    /// Starts the estimating application, whose program the registry's ServerPath names (its folder
+    /// holds the help files too, see HelpProvider), with a 5D XML file handed to it or with none.
     /// </summary>
     internal class App5dRunner
     {
-        public const string App5dExeName = "5DSmeta.exe";
-
         private readonly CadLib5dPluginForm _pluginForm;
 
         public App5dRunner(CadLib5dPluginForm pluginForm)
@@ -27,7 +25,7 @@ namespace CadLib5dPlugin
         /// </summary>
         public bool Run5dApp(string xmlFilePath)
         {
-            var appPath = Path.Combine(RegistryTools.GetServerPathFromRegistry() ?? string.Empty, App5dExeName);
+            var appPath = RegistryTools.GetServerPathFromRegistry() ?? string.Empty;
             if (!File.Exists(appPath))
             {
                 Log.Error("Estimating application not found: {AppPath}", appPath);

@@ -15,7 +15,8 @@ namespace CADLib
 
         public string AppVersion => Store.AppVersion;
 
-        /// <summary>The connection parameters of the library's database, from the model file.</summary>
+        /// <summary>The connection parameters of the library's database, from the model file. The
+        /// stand-in's database is the model file itself: Database is its full path.</summary>
         public dbcp Dbcp
         {
             get
@@ -25,7 +26,7 @@ namespace CADLib
                 {
                     DriverOrProviderName = (string)c.Attribute("driver") ?? string.Empty,
                     Server = new dbcpValue<string> { Value = (string)c.Attribute("server") ?? string.Empty },
-                    Database = new dbcpValue<string> { Value = (string)c.Attribute("database") ?? string.Empty },
+                    Database = new dbcpValue<string> { Value = System.IO.Path.GetFullPath(Store.Path) },
                     NormUserName = (string)c.Attribute("user") ?? string.Empty,
                     Port = new dbcpValue<int> { Value = (int?)c.Attribute("port") ?? 0 },
                     Password = (string)c.Attribute("password"),

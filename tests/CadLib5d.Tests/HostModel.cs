@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using CADLib;
 using CadLib5dPlugin;
 using CadLib5dPlugin.Extensions;
+using CadLib5dPlugin.Norms;
+using CadLib5dPlugin.Settings;
 using CADLibKernel;
 using CSProject3D;
 using Valbevel.Common5d.Norms;
@@ -42,6 +45,16 @@ namespace CadLib5d.Tests
             var obj5d = new Element { Id = element.UID.ToString(), Norms = norms.ToList() }.CreateObject5d(Library);
             Library.LinkObjects(element.idObject, obj5d.idObject, Mediator.ObjectTo5dRelType);
             return obj5d;
+        }
+
+        /// <summary>The 5D document of the elements as the norms export collects it once the user has
+        /// chosen them: with their children and their 5D objects (ElementsExporter.CollectNorms).</summary>
+        public Document Collect(params int[] objectIds)
+        {
+            var objects = Mediator.ExtendSelectionWithChildren(Library.GetLibraryObjects(objectIds).ToList(), out var parametric, out var msNorms);
+            var objects5d = Mediator.Get5dObjectsEx(objects, XmlSettings.Settings.ModelStudioNorms, null).ToDictionary(o => o.LinkId);
+            return (Document)typeof(ElementsExporter).GetMethod("CollectNorms", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(new ElementsExporter(Mediator), new object[] { objects, parametric, msNorms, objects5d, null, null });
         }
 
         /// <summary>Clicks the plug-in's toolbar button with this text.</summary>

@@ -79,14 +79,14 @@ internal class SpecificationsManager
             var specificationReport =
                 SpecificationCreator.CreateSpecificationReport(library, profPath, newRepUid);
 
+            // clean up database
+            SpecificationsManager.CleanupDatabaseReports(library, newRepInfo);
+
             // Глобальный фильтр обновляем в основной информации о спецификации.
             var profileName = SpecificationCreator.GetReportProfileInfo(profile);
             // profileName comes from the loaded profile, not from the source object name.
             specificationReport.ProfileInfo = profileName;
             specificationReport.DisplayName = profileName.Name?.Replace("_for5d", string.Empty);
-
-            // clean up database
-            SpecificationsManager.CleanupDatabaseReports(library, newRepInfo);
 
             return specificationReport;
         }

@@ -33,7 +33,7 @@ namespace Valbevel.Common5d.Utils
         }
 
         /// <summary>
-        /// The folder of the estimating application (ServerPath), or null.
+        /// The path of the estimating application's program (ServerPath), or null.
         /// </summary>
         public static string GetServerPathFromRegistry()
         {
