@@ -8,6 +8,7 @@ using CadLib5dPlugin.CadLibUtils;
 using CadLib5dPlugin.Commands;
 using CadLib5dPlugin.Norms;
 using CadLib5dPlugin.Settings;
+using CadLib5dPlugin.Specifications;
 using CadLib5dPlugin.ViewModels;
 using CadLib5dPlugin.Views;
 using CadLib5dPlugin.WorkSchedule;
@@ -219,21 +220,32 @@ namespace CadLib5dPlugin
             if (!vm.ShowDialog())
                 return Command5dResult.Cancelled;
 
+            return SaveSettings(mediator, vm.DbConnectionSettings, vm.CategoriesSettings, vm.UploadTopLevelOnly,
+                vm.IncludeModelStudioNorms, vm.GetCheckedSpecs());
+        }
+
+        /// <summary>
+        /// Saves what the settings window's pages hold: the settings file, and the reports to
+        /// export in the project.
+        /// </summary>
+        internal static Command5dResult SaveSettings(CadLib5dMediator mediator, DbConnectionSettingsViewModel dbConnectionSettings,
+            CategoriesSettingsViewModel categoriesSettings, bool topLevelOnly, bool modelStudioNorms, List<SpecificationInfo> specs)
+        {
             var existing = XmlSettings.LoadPluginSettings();
             var settings = new Settings.Settings
             {
-                Interop5dType = vm.DbConnectionSettings.Interop5dType,
-                Db5dType = vm.DbConnectionSettings.DbType,
-                Db5dConnectionString = vm.DbConnectionSettings.GetConnectionString(out var encryptedPassword),
+                Interop5dType = dbConnectionSettings.Interop5dType,
+                Db5dType = dbConnectionSettings.DbType,
+                Db5dConnectionString = dbConnectionSettings.GetConnectionString(out var encryptedPassword),
                 Db5dPwd = encryptedPassword,
-                DisabledCategories = vm.CategoriesSettings.GetDisabledCategories(),
-                TopLevelOnly = vm.UploadTopLevelOnly,
-                ModelStudioNorms = vm.IncludeModelStudioNorms,
+                DisabledCategories = categoriesSettings.GetDisabledCategories(),
+                TopLevelOnly = topLevelOnly,
+                ModelStudioNorms = modelStudioNorms,
                 EnableDiagnosticLogging = existing.EnableDiagnosticLogging,
             };
             settings.PreserveWorkScheduleCostMappingsFrom(existing);
             XmlSettings.SavePluginSettings(settings);
-            return mediator.SetSpecsForExport(vm.GetCheckedSpecs()) ? Command5dResult.Succeeded : Command5dResult.Failed;
+            return mediator.SetSpecsForExport(specs) ? Command5dResult.Succeeded : Command5dResult.Failed;
         }
 
         /// <summary>
