@@ -345,7 +345,7 @@ namespace CadLib5dPlugin.Norms
             Dictionary<int, List<CLibObjectInfo>> parametricDict,
             Dictionary<int, CLibObjectInfo> msNormObjects)
         {
-            var res = Command5dResult.Succeeded;
+            var res = Command5dResult.Failed;
 
             ProgressDialog progressDialog = null;
 
