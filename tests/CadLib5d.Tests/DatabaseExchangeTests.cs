@@ -7,7 +7,6 @@ using System.Text;
 using CadLib5dPlugin;
 using CadLib5dPlugin.Commands;
 using CadLib5dPlugin.Norms;
-using CadLib5dPlugin.Settings;
 using CadLib5dPlugin.Specifications;
 using CadLib5dPlugin.ViewModels;
 using Npgsql;
@@ -65,18 +64,12 @@ namespace CadLib5d.Tests
         }
 
         /// <summary>
-        /// ExportElementsToDatabase5d below its windows: the selection extended as the export's
-        /// selection is, CollectNorms, then SaveToDb's serialization and SaveXml5dToDb.
+        /// ExportElementsToDatabase5d below its windows: the collected document, then SaveToDb's
+        /// serialization and SaveXml5dToDb.
         /// </summary>
-        private static Command5dResult ExportToDatabase(HostModel host, string description, params int[] objectIds)
-        {
-            var mediator = host.Mediator;
-            var exporter = new ElementsExporter(mediator);
-            var objects = mediator.ExtendSelectionWithChildren(objectIds.Select(host.Object), out var parametric, out var msNorms);
-            var objects5d = mediator.Get5dObjectsEx(objects, XmlSettings.Settings.ModelStudioNorms, null).ToDictionary(o => o.LinkId);
-            var doc5d = (Document)Call(exporter, "CollectNorms", objects, parametric, msNorms, objects5d, "СМ-1", null);
-            return (Command5dResult)Call(exporter, "SaveXml5dToDb", doc5d.SerializeToXmlWithEncoding(Encoding.GetEncoding("windows-1251"), true), description);
-        }
+        private static Command5dResult ExportToDatabase(HostModel host, string description, params int[] objectIds) =>
+            (Command5dResult)Call(new ElementsExporter(host.Mediator), "SaveXml5dToDb",
+                host.Collect(objectIds).SerializeToXmlWithEncoding(Encoding.GetEncoding("windows-1251"), true), description);
 
         [Fact]
         public void ExportToTheDatabase_WritesOneRecordOfThisProject_HoldingTheElementsWithTheirNorms()
