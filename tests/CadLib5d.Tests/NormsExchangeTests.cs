@@ -116,24 +116,28 @@ namespace CadLib5d.Tests
             using (var host = new HostModel())
             {
                 var document = Returned(host.Collect(2, 3));
-                document.Elements[0].Norms = new List<Norm> { new Norm { Code = "08-02-001-01", Name = "Кладка", Unit = "м3", Volume = "54.72" } };
+                // Three norms make an XML longer than one parameter holds.
+                document.Elements[0].Norms = new[] { "01", "02", "03" }
+                    .Select(n => new Norm { Code = "08-02-001-" + n, Name = "Кладка стен из кирпича", Unit = "м3", Volume = "54.72" }).ToList();
                 document.NormBase = "ФЕР-2020";
                 document.PriceDate = "01.01.2025";
                 document.LegalName = "ООО «Смета»";
                 document.Sections = new List<Section> { new Section { Id = "1", Number = "1", Name = "Стены" } };
 
                 Assert.Equal(Command5dResult.Succeeded, Import(host, document));
-                document.Elements[0].Norms[0].Code = "08-02-001-02";
+                Assert.Equal(new[] { "08-02-001-01", "08-02-001-02", "08-02-001-03" },
+                    host.Mediator.Get5dObjectsEx().Single().GetNorms().Norms.Select(n => n.Code));
+                document.Elements[0].Norms.RemoveRange(0, 2);
                 Assert.Equal(Command5dResult.Succeeded, Import(host, document));
 
                 var object5d = host.Mediator.Get5dObjectsEx().Single();
                 Assert.Equal(2, object5d.LinkId);
-                Assert.Equal(("08-02-001-02", "54.72"), (object5d.GetNorms().Norms.Single().Code, object5d.GetNorms().Norms.Single().Volume));
+                Assert.Equal(("08-02-001-03", "54.72"), (object5d.GetNorms().Norms.Single().Code, object5d.GetNorms().Norms.Single().Volume));
                 var metadata = host.Mediator.GetMetaData5d();
                 Assert.Equal(("ФЕР-2020", null, "01.01.2025", "ООО «Смета»", "Стены"),
                     (metadata.NormBase, metadata.BaseDate, metadata.PriceDate, metadata.LegalName, metadata.Sections.Single().Name));
                 // The next export carries what was imported.
-                Assert.Equal("08-02-001-02", host.Collect(2).Elements.Single().Norms.Single().Code);
+                Assert.Equal("08-02-001-03", host.Collect(2).Elements.Single().Norms.Single().Code);
                 Assert.Equal("ФЕР-2020", host.Collect(2).NormBase);
             }
         }
