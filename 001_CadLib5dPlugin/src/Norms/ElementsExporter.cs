@@ -280,7 +280,7 @@ namespace CadLib5dPlugin.Norms
             Dictionary<int, CLibObjectInfo> msNormObjects,
             string filePathToSave)
         {
-            var res = Command5dResult.Succeeded;
+            var res = Command5dResult.Failed;
 
             ProgressDialog progressDialog = null;
 
