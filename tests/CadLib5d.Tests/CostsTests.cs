@@ -170,19 +170,5 @@ namespace CadLib5d.Tests
 
         private static Cost Text(string name, string displayName, string value) =>
             new Cost { Name = name, DisplayName = displayName, Type = CostType.Text, Value = value };
-
-        private sealed class Progress : IProgressIndicator
-        {
-            public int Steps;
-            public bool Finished;
-            public int MaxValue { get; set; }
-            public string CurrentProcess { get; set; }
-            public bool IsCancelled => false;
-            public void UpdateProgress() => Steps++;
-            public void UpdateProgress(string process) => Steps++;
-            public void UpdateCurrentValue() => Steps++;
-            public void ReportProgress(int value, string process) => Steps = value;
-            public void Finish() => Finished = true;
-        }
     }
 }

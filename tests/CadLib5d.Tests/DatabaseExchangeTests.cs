@@ -158,17 +158,5 @@ namespace CadLib5d.Tests
                 Assert.Equal(Masonry.Code, obj5d.GetNorms().Norms.Single().Code);
             }
         }
-
-        private sealed class Progress : IProgressIndicator
-        {
-            public int MaxValue { get; set; }
-            public string CurrentProcess { get; set; }
-            public bool IsCancelled => false;
-            public void UpdateProgress() { }
-            public void UpdateProgress(string process) { }
-            public void UpdateCurrentValue() { }
-            public void ReportProgress(int value, string process) { }
-            public void Finish() { }
-        }
     }
 }

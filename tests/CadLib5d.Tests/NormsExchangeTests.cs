@@ -230,18 +230,5 @@ namespace CadLib5d.Tests
             Thread.Sleep(100);
             return File.ReadAllLines(recordFile).Single().Split(new[] { '\t' }, 2)[1];
         }
-
-        /// <summary>The progress dialog's part that the import uses, without the window.</summary>
-        private sealed class Progress : IProgressIndicator
-        {
-            public int MaxValue { get; set; }
-            public string CurrentProcess { get; set; }
-            public bool IsCancelled => false;
-            public void UpdateProgress() { }
-            public void UpdateProgress(string process) { }
-            public void UpdateCurrentValue() { }
-            public void ReportProgress(int value, string process) { }
-            public void Finish() { }
-        }
     }
 }

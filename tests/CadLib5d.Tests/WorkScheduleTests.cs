@@ -151,7 +151,7 @@ namespace CadLib5d.Tests
             }));
             var document = new CostsDocument();
             document.ConstructionsList.Add(construction);
-            Assert.Equal(1, new CostsImporter(host.Mediator).ImportCosts(document, CostsUpdateMode.Update, new NoProgress()).AppliedCount);
+            Assert.Equal(1, new CostsImporter(host.Mediator).ImportCosts(document, CostsUpdateMode.Update, new Progress()).AppliedCount);
         }
 
         private static void Transfer(HostModel host, params WorkScheduleCostMappingSetting[] mappings) =>
@@ -172,17 +172,5 @@ namespace CadLib5d.Tests
 
         private static IEnumerable<Control> Descendants(Control control) =>
             control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
-
-        private sealed class NoProgress : IProgressIndicator
-        {
-            public int MaxValue { get; set; }
-            public string CurrentProcess { get; set; }
-            public bool IsCancelled => false;
-            public void UpdateProgress() { }
-            public void UpdateProgress(string process) { }
-            public void UpdateCurrentValue() { }
-            public void ReportProgress(int value, string process) { }
-            public void Finish() { }
-        }
     }
 }
