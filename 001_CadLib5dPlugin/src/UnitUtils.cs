@@ -428,22 +428,21 @@ namespace CadLib5dPlugin
                 case "мм3":
                     scale = 0.000000001m;
                     return true;
-                // Flow scales are relative to л/с. For example, 1 м3/ч gives 3.6, while л/ч and
-                // л/сут give 3600 and 86400.
+                // Flow scales are relative to л/с: 1 м3/ч is 1000 л in 3600 с.
                 case "м3/ч":
-                    scale = 3.6m;
+                    scale = 1000m / 3600m;
                     return true;
                 case "м3/сут":
-                    scale = 86.4m;
+                    scale = 1000m / 86400m;
                     return true;
                 case "м3/с":
-                    scale = 0.001m;
+                    scale = 1000m;
                     return true;
                 case "л/ч":
-                    scale = 3600m;
+                    scale = 1m / 3600m;
                     return true;
                 case "л/сут":
-                    scale = 86400m;
+                    scale = 1m / 86400m;
                     return true;
                 case "л/с":
                     scale = 1m;
@@ -486,7 +485,7 @@ namespace CadLib5dPlugin
                     scale = 1m;
                     return true;
                 case "кгс":
-                    scale = 0.1m;
+                    scale = 9.80665m;
                     return true;
                 case "Н":
                     scale = 1m;
@@ -505,7 +504,7 @@ namespace CadLib5dPlugin
                     return true;
                 // Labour is relative to man-days, with a day taken as 8 hours.
                 case "чел.(маш)-ч":
-                    scale = 8m;
+                    scale = 1m / 8m;
                     return true;
                 case "МДж/кг*К":
                     scale = 1m;
