@@ -143,6 +143,24 @@ namespace CadLib5d.Tests
         }
 
         [Fact]
+        public void Import_ElementListedTwice_KeepsOne5dObjectWithTheLastNorms()
+        {
+            using (var host = new HostModel())
+            {
+                var document = Returned(host.Collect(2));
+                var again = Returned(host.Collect(2)).Elements.Single();
+                document.Elements.Single().Norms = new List<Norm> { new Norm { Code = "08-02-001-01" } };
+                again.Norms = new List<Norm> { new Norm { Code = "08-02-001-02" } };
+                document.Elements.Add(again);
+
+                Assert.Equal(Command5dResult.Succeeded, Import(host, document));
+                Assert.Equal(Command5dResult.Succeeded, Import(host, document));
+
+                Assert.Equal("08-02-001-02", host.Mediator.Get5dObjectsEx().Single().GetNorms().Norms.Single().Code);
+            }
+        }
+
+        [Fact]
         public void Import_ElementWithoutNorms_DropsIts5dObject()
         {
             using (var host = new HostModel())

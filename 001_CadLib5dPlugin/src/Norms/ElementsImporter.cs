@@ -556,10 +556,8 @@ namespace CadLib5dPlugin.Norms
               // Необходимо создать новый CLibObjectInfo5d
               var obj5d = element.CreateObject5d(_library);
               _library.LinkObjects(obj.idObject, obj5d.idObject, _cadLibMediator.ObjectTo5dRelType);
-              // The new 5D object is added under its own idObject, not under the physical object's
-              // id, so a later element with the same Id will not find it by obj.idObject and will
-              // create another one.
-              objects5dByLinkedObjectId.Add(obj5d.idObject, obj5d);
+              // Kept under the physical object's id, so a later element with the same Id updates it.
+              objects5dByLinkedObjectId.Add(obj.idObject, obj5d);
             }
           }
           else
