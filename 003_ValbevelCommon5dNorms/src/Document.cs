@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Serialization;
 using Serilog;
@@ -71,14 +72,16 @@ namespace Valbevel.Common5d.Norms
         {
             try
             {
-                var settings = new XmlWriterSettings { Encoding = encoding, Indent = indent };
-                using (var stream = new MemoryStream())
+                var settings = new XmlWriterSettings { Indent = indent };
+                using (var text = new EncodedStringWriter(encoding))
                 {
-                    using (var writer = XmlWriter.Create(stream, settings))
+                    using (var writer = XmlWriter.Create(text, settings))
                         new XmlSerializer(typeof(Document)).Serialize(writer, this);
 
-                    // A byte-order mark (UTF-8 and the like) is not part of the text.
-                    return encoding.GetString(stream.ToArray()).TrimStart('\uFEFF');
+                    // The references are made here: the writer's own (its encoder fallback) throw under
+                    // Mono. The serializer puts such characters only in values, where a reference may stand.
+                    return Regex.Replace(text.ToString(), @"[\uD800-\uDBFF][\uDC00-\uDFFF]|[^\x00-\x7F]", m =>
+                        encoding.GetString(encoding.GetBytes(m.Value)) == m.Value ? m.Value : $"&#x{char.ConvertToUtf32(m.Value, 0):X};");
                 }
             }
             catch (Exception ex)
@@ -86,6 +89,15 @@ namespace Valbevel.Common5d.Norms
                 Log.Error(ex, "Failed to serialize the 5D document");
                 return null;
             }
+        }
+
+        private sealed class EncodedStringWriter : StringWriter
+        {
+            private readonly Encoding _encoding;
+
+            public EncodedStringWriter(Encoding encoding) => _encoding = encoding;
+
+            public override Encoding Encoding => _encoding;
         }
     }
 }

@@ -209,6 +209,37 @@ namespace CadLib5d.Tests
             }
         }
 
+        [Fact]
+        public void CharactersOutsideWindows1251_ComeBackThroughTheFileAndThePackage()
+        {
+            using (var host = new HostModel())
+            {
+                var document = host.Collect(2);
+                document.Status = DocumentStatus.Output;
+                document.Elements[0].Norms = new List<Norm> { new Norm { Code = "08-02-001-01", Name = "Кладка 250×120, Ø12" } };
+                // The 5D XML file that assigning norms hands over, read back.
+                Assert.Equal("Кладка 250×120, Ø12", Returned(document).Elements[0].Norms.Single().Name);
+
+                // A package named with such characters, read as the import reads it.
+                var package = ZipExportUtils.CreateZipPackage(document.SerializeToXmlWithEncoding(Encoding.GetEncoding("windows-1251"), true),
+                    "Склад 200×300", null, null);
+                try
+                {
+                    using (var archive = ZipFile.OpenRead(package))
+                    {
+                        var mainFile = ReadEntry(archive, "project.5D").Split(new[] { "\r\n" }, StringSplitOptions.None)[1].Trim();
+                        Assert.Equal(Command5dResult.Succeeded, Import(host, XmlUtils.DeserializeFromXml<Document>(ReadEntry(archive, mainFile))));
+                    }
+
+                    Assert.Equal("Кладка 250×120, Ø12", host.Mediator.Get5dObjectsEx().Single().GetNorms().Norms.Single().Name);
+                }
+                finally
+                {
+                    File.Delete(package);
+                }
+            }
+        }
+
         private static string ReadEntry(ZipArchive archive, string name)
         {
             using (var reader = new StreamReader(archive.GetEntry(name).Open(), Encoding.GetEncoding("windows-1251")))

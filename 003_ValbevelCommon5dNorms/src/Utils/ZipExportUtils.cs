@@ -26,7 +26,8 @@ namespace Valbevel.Common5d.Utils
             IEnumerable<(string FilePath, string Description)> additionalFiles)
         {
             var encoding = Xml5dInterop.Xml5dEncoding;
-            var mainFileName = ToFileName(exportName) + ".xml";
+            // Named as project.5D can name it: in characters that windows-1251 holds.
+            var mainFileName = ToFileName(encoding.GetString(encoding.GetBytes(exportName ?? string.Empty))) + ".xml";
             var lines = new List<string> { OneLine(exportName), mainFileName, OneLine(description) };
 
             var zipPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
