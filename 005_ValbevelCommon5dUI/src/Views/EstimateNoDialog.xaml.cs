@@ -13,7 +13,8 @@ namespace Valbevel.Common5d.UI.Views
       public EstimateNoDialog()
       {
          InitializeComponent();
-         DataContext = this;
+         // Bound once shown: the caller sets the texts after construction, and they have no change notice.
+         Loaded += (s, e) => DataContext = this;
       }
 
       private void OnOkClick(object sender, RoutedEventArgs e)

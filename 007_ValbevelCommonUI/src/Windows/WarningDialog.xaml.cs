@@ -17,7 +17,8 @@ namespace Valbevel.CommonUI.Windows
         public WarningDialog()
         {
             InitializeComponent();
-            DataContext = this;
+            // Bound once shown: the caller sets the texts after construction, and they have no change notice.
+            Loaded += (s, e) => DataContext = this;
         }
 
         private void OnYesClick(object sender, RoutedEventArgs e)
