@@ -1000,7 +1000,7 @@ namespace CadLib5dPlugin
             var filtersList = CreateObjectsWithCostsFilters();
             foreach (var filterList in filtersList)
             {
-                var filter = Library.CreateFilter(filterList);
+                var filter = Library.CreateFilter(filterList, true);
                 result.AddRange(Library.GetObjectsList(filter));
             }
 

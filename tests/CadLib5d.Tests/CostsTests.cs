@@ -87,24 +87,31 @@ namespace CadLib5d.Tests
         }
 
         [Fact]
-        public void Show_TotalsOfTheSelectedElements_SumNumbersAndJoinTexts()
+        public void Show_TotalsOfTheSelectedElements_OrOfAllWithChildren_SumNumbersAndJoinTexts()
         {
             using (var host = new HostModel())
             {
+                var child = new CLibObjectInfo("Закладная") { idParentObject = 2, idObjectCategory = host.Object(2).idObjectCategory };
+                host.Library.CreateObjectByTemplate(child, false);
                 Import(host, CostsUpdateMode.Update, new Progress(),
                     Construction(Wall1, Numeric("Fullcost", "Полная стоимость", "1234567.25"), Text("Mark", "Марка", "М150")),
                     Construction(Wall2, Numeric("Fullcost", "Полная стоимость", "0,25"), Text("Mark", "Марка", "М200")),
-                    Construction("4461e793-ef85-4bc1-a44b-d39f1d3c9f59", Numeric("Fullcost", "Полная стоимость", "1000")));
+                    Construction("4461e793-ef85-4bc1-a44b-d39f1d3c9f59", Numeric("Fullcost", "Полная стоимость", "1000")),
+                    Construction(child.UID.ToString(), Numeric("Fullcost", "Полная стоимость", "50")));
                 host.MainForm.SetSelectedObjectIds(new[] { 2, 3 });
 
                 var lib = host.Mediator;
-                var costs = new CostsImporter(lib).GetCostsEx(new SelectionUtils(lib, host.MainForm).GetSelectedObjects());
-                var totals = (Dictionary<string, CostInfoCounter<string>>)typeof(CostsShowCommand)
-                    .GetMethod("RetrieveCostsInfo", BindingFlags.NonPublic | BindingFlags.Static)
-                    .Invoke(null, new object[] { costs.SelectMany(kv => kv.Value) });
+                var importer = new CostsImporter(lib);
+                string Totals(Dictionary<int, List<Cost>> costs) => string.Join(";",
+                    ((Dictionary<string, CostInfoCounter<string>>)typeof(CostsShowCommand)
+                        .GetMethod("RetrieveCostsInfo", BindingFlags.NonPublic | BindingFlags.Static)
+                        .Invoke(null, new object[] { costs.SelectMany(kv => kv.Value) }))
+                    .Select(kv => $"{kv.Key}={kv.Value.Value} ({kv.Value.Count})"));
 
-                Assert.Equal(new[] { "Полная стоимость=1 234 567,50 (2)", "Марка=М150 М200 (2)" },
-                    totals.Select(kv => $"{kv.Key}={kv.Value.Value} ({kv.Value.Count})"));
+                Assert.Equal("Полная стоимость=1 234 567,50 (2);Марка=М150 М200 (2)",
+                    Totals(importer.GetCostsEx(new SelectionUtils(lib, host.MainForm).GetSelectedObjects())));
+                // Nothing selected: every element with indicators, the child among them.
+                Assert.Equal("Полная стоимость=1 235 617,50 (4);Марка=М150 М200 (2)", Totals(importer.GetCostsEx(lib.GetObjectsWithCosts())));
             }
         }
 
