@@ -11,7 +11,7 @@ using Valbevel.Common5d.Norms.Specifications;
 namespace Valbevel.Common5d.Norms
 {
     /// <summary>
-    /// Документ 5D, which the plug-in and the estimating application exchange.
+    /// The 5D document, which the plug-in and the estimating application exchange.
     /// </summary>
     [Serializable]
     [XmlRoot("Document")]

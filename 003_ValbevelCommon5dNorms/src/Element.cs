@@ -6,7 +6,7 @@ using System.Xml.Serialization;
 namespace Valbevel.Common5d.Norms
 {
     /// <summary>
-    /// Элемент модели в документе 5D: its model parameters, and the norms, user parameters,
+    /// A model element in the 5D document: its model parameters, and the norms, user parameters,
     /// colours and layers assigned to it in the estimate.
     /// </summary>
     [Serializable]

@@ -5,7 +5,7 @@ using System.Xml.Serialization;
 namespace Valbevel.Common5d.Norms
 {
     /// <summary>
-    /// Слой элемента; its norms carry the same Norm.LayerId.
+    /// A layer of the element; its norms carry the same Norm.LayerId.
     /// </summary>
     [Serializable]
     public class Layer

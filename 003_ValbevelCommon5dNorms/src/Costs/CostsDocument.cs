@@ -5,7 +5,7 @@ using System.Xml.Serialization;
 namespace Valbevel.Common5d.Costs
 {
     /// <summary>
-    /// Файл сметных показателей from the estimating application (Xml5dInterop.LoadCosts).
+    /// The cost indicators file from the estimating application (Xml5dInterop.LoadCosts).
     /// </summary>
     [Serializable]
     [XmlRoot("Costs")]

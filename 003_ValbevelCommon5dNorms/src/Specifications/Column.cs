@@ -4,7 +4,7 @@ using System.Xml.Serialization;
 namespace Valbevel.Common5d.Norms.Specifications
 {
     /// <summary>
-    /// Колонка спецификации; a null value is left out of the XML.
+    /// A column of the specification; a null value is left out of the XML.
     /// </summary>
     [Serializable]
     public class Column

@@ -4,7 +4,7 @@ using System.Xml.Serialization;
 namespace Valbevel.Common5d.Norms.Specifications
 {
     /// <summary>
-    /// Строка спецификации: the cell values in column order, joined by '¦'.
+    /// A row of the specification: the cell values in column order, joined by '¦'.
     /// </summary>
     [Serializable]
     public class Row
