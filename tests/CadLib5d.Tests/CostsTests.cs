@@ -91,8 +91,7 @@ namespace CadLib5d.Tests
         {
             using (var host = new HostModel())
             {
-                var child = new CLibObjectInfo("Закладная") { idParentObject = 2, idObjectCategory = host.Object(2).idObjectCategory };
-                host.Library.CreateObjectByTemplate(child, false);
+                var child = host.AddChild(2, "Закладная");
                 Import(host, CostsUpdateMode.Update, new Progress(),
                     Construction(Wall1, Numeric("Fullcost", "Полная стоимость", "1234567.25"), Text("Mark", "Марка", "М150")),
                     Construction(Wall2, Numeric("Fullcost", "Полная стоимость", "0,25"), Text("Mark", "Марка", "М200")),

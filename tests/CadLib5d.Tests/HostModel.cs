@@ -38,6 +38,14 @@ namespace CadLib5d.Tests
 
         public CLibObjectInfo Object(int id) => Library.GetLibraryObjects(new[] { id }).Single();
 
+        /// <summary>Adds a child element of the parent's category.</summary>
+        public CLibObjectInfo AddChild(int parentId, string name)
+        {
+            var child = new CLibObjectInfo(name) { idParentObject = parentId, idObjectCategory = Object(parentId).idObjectCategory };
+            Library.CreateObjectByTemplate(child, false);
+            return child;
+        }
+
         /// <summary>Stores norms on the element's 5D object, created and linked as an import does.</summary>
         public CLibObjectInfo SetNorms(int objectId, params Norm[] norms)
         {

@@ -35,17 +35,10 @@ namespace CadLib5d.Tests
             XmlSettings.Settings.TopLevelOnly = _topLevelOnly;
         }
 
-        private static CLibObjectInfo AddChild(HostModel host, int parentId, string name)
-        {
-            var child = new CLibObjectInfo(name) { idParentObject = parentId, idObjectCategory = host.Object(parentId).idObjectCategory };
-            host.Library.CreateObjectByTemplate(child, false);
-            return child;
-        }
-
         /// <summary>A child holding norms as the model studio stores them.</summary>
         private static CLibObjectInfo AddModelStudioNorms(HostModel host, int parentId, Norm norm, string estimateNo = null)
         {
-            var child = AddChild(host, parentId, Constants.NormsName);
+            var child = host.AddChild(parentId, Constants.NormsName);
             host.Library.SetParameter(child, "SYS_OBJECT_NAME", Constants.NormsName);
             child.Set5dInfo(new Element { Id = child.UID.ToString(), EstimateNo = estimateNo, Norms = new List<Norm> { norm } }, host.Library);
             return child;
@@ -74,7 +67,7 @@ namespace CadLib5d.Tests
             {
                 SetNorms(host, 2, "ЛС-1", new Norm { Code = "08-02-001-01", Name = "Кладка" });
                 SetNorms(host, 3, "ЛС-1", Norm.CreateIgnored());
-                var plainChild = AddChild(host, 4, "Закладная").idObject;
+                var plainChild = host.AddChild(4, "Закладная").idObject;
                 var msNorms = AddModelStudioNorms(host, 5, new Norm { Code = "16-02-001-01", Name = "Прокладка" }).idObject;
                 var msIgnored = AddModelStudioNorms(host, 6, Norm.CreateIgnored()).idObject;
                 XmlSettings.Settings.ModelStudioNorms = modelStudioNorms;
@@ -93,7 +86,7 @@ namespace CadLib5d.Tests
         {
             using (var host = new HostModel())
             {
-                AddChild(host, 2, "Закладная");
+                host.AddChild(2, "Закладная");
                 XmlSettings.Settings.ModelStudioNorms = true;
 
                 // SelectExcludedCommand's queries; empty leads it to the information message.
@@ -158,11 +151,11 @@ namespace CadLib5d.Tests
         {
             using (var host = new HostModel())
             {
-                var resource = AddChild(host, 2, "Закладная").idObject;
-                var resourceChild = AddChild(host, resource, "Анкер").idObject;
-                AddChild(host, 2, Constants.WORKS_ENTITY_NAME);
-                var parametric = AddChild(host, 2, Constants.PARAMETRIC_ENTITY_NAME).idObject;
-                var parametricChild = AddChild(host, parametric, "Профиль").idObject;
+                var resource = host.AddChild(2, "Закладная").idObject;
+                var resourceChild = host.AddChild(resource, "Анкер").idObject;
+                host.AddChild(2, Constants.WORKS_ENTITY_NAME);
+                var parametric = host.AddChild(2, Constants.PARAMETRIC_ENTITY_NAME).idObject;
+                var parametricChild = host.AddChild(parametric, "Профиль").idObject;
                 var msNorms = AddModelStudioNorms(host, 5, new Norm { Code = "16-02-001-01", Name = "Прокладка" }).idObject;
 
                 var objects = host.Mediator.ExtendSelectionWithChildren(new[] { host.Object(2), host.Object(5) },
