@@ -7,8 +7,9 @@ namespace Valbevel.Common5d.Infrastructure.Utils
 {
     /// <summary>
     /// Шифрование строк (пароля БД в настройках) ключом-паролем: AES и HMAC-SHA256, ключи из пароля и
-    /// случайной соли (PBKDF2). Результат — шестнадцатеричная строка (соль, вектор, шифртекст, HMAC),
-    /// в ней нет '=' и ';'.
+    /// случайной соли (PBKDF2); всё это защищено ещё и ключом текущего пользователя системы (DPAPI),
+    /// так что одного ключа-пароля для расшифровки мало. Результат — шестнадцатеричная строка, в ней
+    /// нет '=' и ';'.
     /// </summary>
     public static class StringEncryptor
     {
@@ -35,14 +36,15 @@ namespace Valbevel.Common5d.Infrastructure.Utils
                 using (var encryptor = aes.CreateEncryptor())
                     cipher = encryptor.TransformFinalBlock(plain, 0, plain.Length);
                 var data = salt.Concat(aes.IV).Concat(cipher).ToArray();
-                var result = data.Concat(hmac.ComputeHash(data)).ToArray();
+                var result = ProtectedData.Protect(data.Concat(hmac.ComputeHash(data)).ToArray(), null, DataProtectionScope.CurrentUser);
                 return BitConverter.ToString(result).Replace("-", string.Empty);
             }
         }
 
         /// <summary>
         /// Returns an empty string for text that this key did not encrypt (the settings file is shared,
-        /// the key is per machine and user).
+        /// the key is per machine and user). Text written before the user's protection was added is
+        /// still read.
         /// </summary>
         public static string Decrypt(string cipherText, string key)
         {
@@ -51,6 +53,13 @@ namespace Valbevel.Common5d.Infrastructure.Utils
                 var bytes = new byte[cipherText.Length / 2];
                 for (var i = 0; i < bytes.Length; i++)
                     bytes[i] = Convert.ToByte(cipherText.Substring(i * 2, 2), 16);
+                try
+                {
+                    bytes = ProtectedData.Unprotect(bytes, null, DataProtectionScope.CurrentUser);
+                }
+                catch (CryptographicException)
+                {
+                }
                 if (bytes.Length < SaltSize + IvSize + MacSize)
                     return string.Empty;
 
