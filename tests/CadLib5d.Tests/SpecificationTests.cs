@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml;
+using System.Xml.Serialization;
 using CadLib5dPlugin.Specifications;
 using Microsoft.Win32;
 using Xunit;
@@ -58,6 +60,30 @@ namespace CadLib5d.Tests
 
                 Assert.Empty(host.Collect(2).Specifications);
                 Assert.Equal(new[] { "Ведомость стен" }, host.Library.GetLibraryObjectsByCategory("report").Select(o => o.Name));
+            }
+        }
+
+        [Fact]
+        public void Converter_RowOutsideTheGroupsKeepsTheGroupColumnsAndTheFirstOfSeveralKeys()
+        {
+            using (var host = new HostModel())
+            {
+                var profile = new XmlDocument();
+                profile.LoadXml("<Report name='Ведомость'><DatasetProfile><Dataset><Table caption='Стены'><Fields>" +
+                                "<Field caption='Материал' aggregate='0' /><Field caption='Площадь, м2' aggregate='1' /></Fields></Table>" +
+                                "<View><GroupFields><GroupField id='0' idsort='0' /></GroupFields></View></Dataset></DatasetProfile></Report>");
+                var report = (SpecificationReport)new XmlSerializer(typeof(SpecificationReport)).Deserialize(new StringReader(
+                    "<data_exported profilename='Ведомость'><table tableId='Стены'>" +
+                    "<group caption='Материал' value='Кирпич'><row><primary><key object='2' element='0' /></primary>" +
+                    "<field caption='Материал'>Кирпич</field><field caption='Площадь, м2'>144</field></row></group>" +
+                    "<row><primary><key object='3' element='0' /><key object='4' element='7' /></primary>" +
+                    "<field caption='Материал'>Бетон</field><field caption='Площадь, м2'>72</field></row></table></data_exported>"));
+                report.ProfileInfo = SpecificationCreator.GetReportProfileInfo(profile);
+
+                var specification = SpecificationReportConverter.SpecificationReportToSpecifications5d(report, host.Library).Single();
+
+                Assert.Equal(new[] { $"Кирпич¦Кирпич¦144¦{host.Object(2).UID}", $"¦Бетон¦72¦{host.Object(3).UID}" },
+                    specification.Rows.Select(r => r.Value));
             }
         }
 

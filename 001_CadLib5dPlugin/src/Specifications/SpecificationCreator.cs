@@ -30,7 +30,7 @@ namespace CadLib5dPlugin.Specifications {
                 int port = library.Dbcp.Port.Value;
                 var portString = port.ToString();
                 var platform = driver.StartsWith("Postgre", StringComparison.InvariantCultureIgnoreCase) ? "POSTGRESQL" : "MSSQL";
-                var procSpecCreation = new Process();
+                using var procSpecCreation = new Process();
                 procSpecCreation.StartInfo.FileName = reportExePath;
 
                 // Every quoted value is passed through EscapeArgument, so quotes and backslashes
@@ -126,12 +126,11 @@ namespace CadLib5dPlugin.Specifications {
                             applicationAttribute.Value = "4";
                         }
                     } else {
-                        // A newly created application attribute gets 1, while an existing one is
-                        // forced to 4.
+                        // A newly created application attribute gets 4 too.
                         applicationAttribute = formatNode.OwnerDocument.CreateAttribute((applicationAttributeName));
 
                         formatNode.Attributes.Append(applicationAttribute);
-                        applicationAttribute.InnerText = "1";
+                        applicationAttribute.InnerText = "4";
                     }
                     var identifiersOutName = "identifiers.out";
                     var identifiersOutAttribute = formatNode.Attributes[identifiersOutName];

@@ -214,8 +214,8 @@ public class SpecificationReportConverter
             return;
         }
 
-        // Values are wrapped in quotes but inner quotes are not escaped.
-        var values = row.Fields.Select(f => '"' + f.Value + '"');
+        // Values are wrapped in quotes; inner quotes are doubled.
+        var values = row.Fields.Select(f => '"' + f.Value?.Replace("\"", "\"\"") + '"');
 
         if (values.Any())
         {
@@ -233,11 +233,12 @@ public class SpecificationReportConverter
         }
 
         // Only the first key's object handle is resolved to a UID; the element id after '#' and
-        // any further keys are dropped. A handle that is not an integer makes int.Parse throw.
+        // any further keys after ',' are dropped. A handle that is not an integer makes int.Parse
+        // throw.
         var ids = PrimaryToGuid(row.Primary);
         if (!string.IsNullOrEmpty(ids))
         {
-            ids = _library.GetObjectUIDById(int.Parse(ids.Split(GuidSeparator).First()));
+            ids = _library.GetObjectUIDById(int.Parse(ids.Split(GuidSeparator, ',').First()));
         }
 
         values.AddRange(row.Fields.Select(f => f.Value));
@@ -278,7 +279,7 @@ public class SpecificationReportConverter
 
         return firstRow?.Fields == null
             ? new List<string>()
-            : firstRow.Fields.Select(f => '\"' + f.Caption + '\"').ToList();
+            : firstRow.Fields.Select(f => '\"' + f.Caption?.Replace("\"", "\"\"") + '\"').ToList();
     }
 
     private static List<Valbevel.Common5d.Norms.Specifications.Column> Get5dColumns(Table table, ProfileTable profileTable, IReadOnlyList<ProfileField> groupFields)
@@ -387,10 +388,9 @@ public class SpecificationReportConverter
         {
             foreach (var row in table.Rows)
             {
-                // Ungrouped rows follow grouped ones and continue the same numbering, with no
-                // group values, so their cells sit under the group columns when group fields
-                // exist.
-                rows.Add(CreateRow5d(row, new List<string>(), rowIndex++));
+                // Ungrouped rows follow grouped ones and continue the same numbering, with empty
+                // group values, so their cells stay under their own columns.
+                rows.Add(CreateRow5d(row, Enumerable.Repeat(string.Empty, groupFields?.Count ?? 0).ToList(), rowIndex++));
             }
         }
 

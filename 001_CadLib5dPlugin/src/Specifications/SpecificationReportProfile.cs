@@ -51,7 +51,8 @@ public class Dataset
         if (View?.GroupFields?.Any() == true && Table?.Fields?.Any() == true)
         {
             // Append group fields
-            foreach (var group in View.GroupFields.OrderBy(f => f.IdSort))
+            // Sort keys that are numbers are ordered as numbers (2 before 10).
+            foreach (var group in View.GroupFields.OrderBy(f => int.TryParse(f.IdSort, out var sort) ? sort : int.MaxValue).ThenBy(f => f.IdSort))
             {
                 // Ids index into Table.Fields by position; ids that are not numbers or fall out of
                 // range are skipped silently, so fewer group fields than view groups is possible.
