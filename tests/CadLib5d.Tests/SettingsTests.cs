@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security;
+using System.Threading;
 using CADLib;
 using CadLib5dPlugin;
 using CadLib5dPlugin.Commands;
@@ -77,6 +78,18 @@ namespace CadLib5d.Tests
             Assert.False(page.IsValid);
             page.AuthenticationType = Database5dAuthenticationType.AuthWin;
             Assert.True(page.IsValid);
+        }
+
+        [Fact]
+        public void DatabasePage_ASearchForSqlServersThatFails_EndsLoadingWithNoServers()
+        {
+            // Mono has no SQL Server discovery: the search throws.
+            var page = new DbConnectionSettingsViewModel(Database5dType.MsSql, null);
+
+            var servers = page.Servers;
+
+            Assert.True(SpinWait.SpinUntil(() => !page.ServersLoading, 30000));
+            Assert.Empty(servers);
         }
 
         [Fact]

@@ -326,11 +326,11 @@ namespace CadLib5dPlugin.ViewModels
         {
             var worker = new System.ComponentModel.BackgroundWorker();
             // Network discovery of SQL Server instances runs on a worker thread; the results are
-            // added in the completion handler.
+            // added in the completion handler. A failed discovery adds none.
             worker.DoWork += (sender, e) => { e.Result = GetSqlServers().OrderBy(r => r).ToArray(); };
             worker.RunWorkerCompleted += (sender, e) =>
             {
-                foreach (var server in (string[])e.Result)
+                foreach (var server in e.Error == null ? (string[])e.Result : new string[0])
                 {
                     _msSqlServers.Add(server);
                 }
