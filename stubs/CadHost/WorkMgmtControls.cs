@@ -1,6 +1,6 @@
 // Stand-in of the CAD host (not the host itself): the works view of the work-management module.
-// The plug-in reaches it by reflection only: the view and the Gantt chart are plain objects (a
-// WinForms control would be unwrapped through its Left/Right members), the control is a real one.
+// The plug-in reaches it by reflection only: the view and the Gantt chart are plain objects, the
+// control is a real one.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;

@@ -138,6 +138,16 @@ namespace CadLib5d.Tests
             }
         }
 
+        [Fact]
+        public void Reflection_AFormIsNoOptionWrapper_AndOverloadedIndexersReadAsNothing()
+        {
+            using (var form = new Form())
+            {
+                Assert.Same(form, ReflectionHelper.UnwrapOptionLike(form));
+                Assert.Null(ReflectionHelper.GetMemberValue(form.Controls, "Item"));
+            }
+        }
+
         /// <summary>Writes the element's indicators as the costs import does (numbers and, for the rest, texts).</summary>
         private static void ImportCosts(HostModel host, int objectId, params (string Name, string DisplayName, string Value)[] costs)
         {

@@ -42,9 +42,9 @@ namespace CadLib5dPlugin.Works
             if (!MemberCache.TryGetValue((type, memberName), out MemberInfo? member))
             {
                 // Exact-case lookup first, then a case-insensitive scan; properties win over
-                // fields at each stage. GetProperty throws AmbiguousMatchException when overloads
-                // share the name, and that happens outside the try below.
-                member = type.GetProperty(memberName, InstanceMembers)
+                // fields at each stage. Of several properties of the name (overloaded indexers, a
+                // shadowed property) the first is taken.
+                member = type.GetProperties(InstanceMembers).FirstOrDefault(p => p.Name == memberName)
                     ?? (MemberInfo?)type.GetField(memberName, InstanceMembers)
                     ?? (MemberInfo?)type.GetProperties(InstanceMembers).FirstOrDefault(p => string.Equals(p.Name, memberName, StringComparison.OrdinalIgnoreCase))
                     ?? (MemberInfo?)type.GetFields(InstanceMembers).FirstOrDefault(f => string.Equals(f.Name, memberName, StringComparison.OrdinalIgnoreCase));
@@ -175,8 +175,8 @@ namespace CadLib5dPlugin.Works
             }
 
             // A work project is returned as-is so its own members are not mistaken for option
-            // members.
-            if (IsWorkProject(source))
+            // members; so is a form or control, whose Left and Right are positions.
+            if (IsWorkProject(source) || source is System.Windows.Forms.Control)
             {
                 return source;
             }

@@ -1054,7 +1054,8 @@ namespace CadLib5dPlugin.Works
             try
             {
                 result = Convert.ToInt32(value, CultureInfo.InvariantCulture);
-                return true;
+                // A missing member (null) gives no index.
+                return value != null;
             }
             catch
             {
@@ -1065,9 +1066,9 @@ namespace CadLib5dPlugin.Works
 
         /// <summary>
         /// A duration counts as default, and so may be replaced, when it is zero or negative, has
-        /// no source, or is at most one day and came from a default, a fallback or a "Duration="
-        /// member. Example: 1 day from "Duration=1" is default; 1 day from "DurationDays=1" is not;
-        /// 3 days from any source is not.
+        /// no source, came from a fallback, or is at most one day and came from a default or a
+        /// "Duration=" member. Example: 1 day from "Duration=1" is default; 1 day from
+        /// "DurationDays=1" is not; 3 days from any source but a fallback is not.
         /// </summary>
         private static bool IsDefaultDuration(double days, string source)
         {
@@ -1076,9 +1077,9 @@ namespace CadLib5dPlugin.Works
                 return true;
             }
 
-            return days <= 1d
+            return source.StartsWith("fallback:", StringComparison.OrdinalIgnoreCase)
+                   || days <= 1d
                    && (source.IndexOf("<default", StringComparison.OrdinalIgnoreCase) >= 0
-                       || source.StartsWith("fallback:", StringComparison.OrdinalIgnoreCase)
                        || source.StartsWith("Duration=", StringComparison.OrdinalIgnoreCase));
         }
 

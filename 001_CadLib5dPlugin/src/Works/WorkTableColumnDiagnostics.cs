@@ -608,7 +608,9 @@ namespace CadLib5dPlugin.Works
         return null;
 
       Type type = source.GetType();
-      PropertyInfo property = type.GetProperty(memberName, InstanceMembers)
+      // Of several properties of the name (overloaded indexers, a shadowed property) the first is
+      // taken.
+      PropertyInfo property = type.GetProperties(InstanceMembers).FirstOrDefault(item => item.Name == memberName)
         ?? type.GetProperties(InstanceMembers).FirstOrDefault(delegate (PropertyInfo item)
       {
         return string.Equals(item.Name, memberName, StringComparison.OrdinalIgnoreCase);
@@ -685,12 +687,14 @@ namespace CadLib5dPlugin.Works
     /// <summary>
     /// Treats any object that exposes HasValue, ValueOrError, Value, Some, Item, Right or Left as
     /// an option-like wrapper. Returns null when HasValue is false, and the object itself when
-    /// nothing matches.
+    /// nothing matches or when it is a form or control, whose Left and Right are positions.
     /// </summary>
     private static object UnwrapOptionLike(object source)
     {
       if (source == null)
         return null;
+      if (source is System.Windows.Forms.Control)
+        return source;
 
       object hasValue = GetMemberValue(source, "HasValue");
       if (hasValue is bool && !(bool)hasValue)

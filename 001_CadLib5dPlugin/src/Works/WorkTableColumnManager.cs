@@ -44,7 +44,7 @@ namespace CadLib5dPlugin.Works
                 if (existingAttribute != null)
                 {
                     RefreshWorksView(mainForm);
-                    return ShowVisibleWorkColumn(mainForm, ColumnKey, ColumnCaption, LegacyColumnCaption);
+                    return ShowVisibleWorkColumn(mainForm, ColumnKey, ColumnCaption);
                 }
 
                 // Takes the first overload with four parameters whose first accepts the current
@@ -343,9 +343,15 @@ namespace CadLib5dPlugin.Works
             return null;
         }
 
+        /// <summary>
+        /// Only names are compared (an attribute's system name and caption, a column's header), so
+        /// another text member equal to an alias, a default value say, is no match.
+        /// </summary>
         private static string GetMatchingAlias(object source, params string[] aliases)
         {
-            foreach (string value in EnumerateStringValues(source))
+            foreach (string value in ReflectionConstants.SysNameAliases.Concat(ReflectionConstants.CaptionAliases)
+                         .Concat(ReflectionConstants.ColumnHeaderAliases)
+                         .SelectMany(name => EnumerateStringValues(ReflectionHelper.GetMemberValue(source, name))))
             {
                 if (MatchesAlias(value, aliases))
                 {
@@ -488,7 +494,17 @@ namespace CadLib5dPlugin.Works
                     continue;
                 }
 
-                object result = ReflectionHelper.TryInvoke(method, model, arguments);
+                object result;
+                try
+                {
+                    result = method.Invoke(model, arguments);
+                }
+                catch (System.Exception)
+                {
+                    // A method that throws has not removed the field: the next candidate is tried.
+                    continue;
+                }
+
                 // For bool-returning methods, only a true result stops the search. False or a null
                 // result moves on to the next candidate.
                 if (method.ReturnType == typeof(bool))
@@ -501,8 +517,8 @@ namespace CadLib5dPlugin.Works
                     continue;
                 }
 
-                // A method that does not return bool counts as success once it is called. The
-                // return value is not examined.
+                // A method that does not return bool counts as success once it is called without
+                // throwing. The return value is not examined.
                 return true;
             }
 
@@ -929,8 +945,7 @@ namespace CadLib5dPlugin.Works
         {
             foreach (object column in TryGetColumnObjects(root))
             {
-                // A column matches when any of its string members, or the strings under its Key,
-                // Value or Item members, equals an alias.
+                // A column matches when one of its names equals an alias.
                 if (GetMatchingAlias(column, aliases) != null)
                 {
                     yield return column;
