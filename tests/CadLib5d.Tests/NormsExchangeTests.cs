@@ -38,6 +38,7 @@ namespace CadLib5d.Tests
             using (var host = new HostModel())
             {
                 host.SetNorms(3, new Norm { Code = "08-02-001-01", Name = "Кладка" });
+                host.Library.SetParameter(host.Object(3), "LENGTH", "12000,5");
                 XmlSettings.SaveDisabledCategories(new Dictionary<string, string> { ["pipe"] = "Трубопроводы" });
                 try
                 {
@@ -50,6 +51,8 @@ namespace CadLib5d.Tests
                     Assert.Equal(("Length", "м", 24m), (parameters["Длина, м"].Type, parameters["Длина, м"].Unit,
                         decimal.Parse(parameters["Длина, м"].Value, CultureInfo.InvariantCulture)));
                     Assert.Equal(("Text", "", "Кирпич керамический"), (parameters["Материал"].Type, parameters["Материал"].Unit, parameters["Материал"].Value));
+                    // A value stored with a decimal comma is read as such.
+                    Assert.Equal("12.0005", document.Elements[1].Parameters.Single(p => p.Name == "Длина, м").Value);
                     Assert.Null(document.Elements[0].Norms);
                     Assert.Equal("08-02-001-01", document.Elements[1].Norms.Single().Code);
                     Assert.Contains(document.ObjectParameters, p => p.Name == "Шифр проекта" && p.Value == "СГП-2025-01");

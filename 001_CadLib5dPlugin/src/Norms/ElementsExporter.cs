@@ -1519,9 +1519,9 @@ namespace CadLib5dPlugin.Norms
 
         private static bool TryParseDecimal(string value, out decimal result)
         {
-            // The invariant culture is tried first. ru-RU, with its comma decimal separator, is
-            // tried only when that fails.
-            return decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out result) ||
+            // The invariant culture, without group separators, is tried first, so a comma is never
+            // taken for one. ru-RU, with its comma decimal separator, is tried only when that fails.
+            return decimal.TryParse(value, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) ||
                    decimal.TryParse(value, NumberStyles.Any, CultureInfo.GetCultureInfo("ru-RU"), out result);
         }
 
