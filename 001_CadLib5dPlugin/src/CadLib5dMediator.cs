@@ -652,6 +652,10 @@ namespace CadLib5dPlugin
                 if (priceDateParamId > 0)
                     paramDefs.Add(new idParamDef(priceDateParamId));
 
+                var legalNameParamId = Library.GetParamDefId("5D_LEGAL_NAME");
+                if (legalNameParamId > 0)
+                    paramDefs.Add(new idParamDef(legalNameParamId));
+
                 if (paramDefs.Any())
                 {
                     Library.DeleteObjectParameters(

@@ -232,9 +232,13 @@ namespace CadLib5dPlugin.ViewModels
                 {
                     var fullRecord = GetFullSelectedRecord();
                     // The database delete must succeed before the cached list is changed, so a
-                    // failure leaves the list showing the record.
-                    _db.RecordData.Remove(fullRecord);
-                    _db.SaveChanges();
+                    // failure leaves the list showing the record. A row already gone from the
+                    // database is only dropped from the list.
+                    if (fullRecord != null)
+                    {
+                        _db.RecordData.Remove(fullRecord);
+                        _db.SaveChanges();
+                    }
                     // Uses SelectedRecord before it is cleared on the next line.
                     _allRecordData.RemoveAll(item => item.Id == SelectedRecord.Id);
                     SelectedRecord = null;
