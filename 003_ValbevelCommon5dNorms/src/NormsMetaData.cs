@@ -24,7 +24,7 @@ namespace Valbevel.Common5d.Norms
             set
             {
                 _lastExportDate = value;
-                NeedReExport = false;
+                _needReExport = false;
             }
         }
 

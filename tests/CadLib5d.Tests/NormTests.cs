@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CadLib5d.Tests
 {
-    /// <summary>The corrections text that the norms panel shows for a norm (003 Norm).</summary>
+    /// <summary>The corrections text that the norms panel shows for a norm (003 Norm); the export state of the norms metadata.</summary>
     public class NormTests
     {
         [Fact]
@@ -32,6 +32,17 @@ namespace CadLib5d.Tests
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
+        }
+
+        [Fact]
+        public void MetaData_ExportDateSetEvenToNullClearsTheReExportFlag()
+        {
+            var metaData = new NormsMetaData { LastExportDate = "2026-12-01/10::00::00" };
+            metaData.NeedReExport = true;
+
+            metaData.LastExportDate = null;
+
+            Assert.False(metaData.NeedReExport);
         }
     }
 }
