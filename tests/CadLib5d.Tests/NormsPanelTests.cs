@@ -99,6 +99,29 @@ namespace CadLib5d.Tests
         }
 
         [Fact]
+        public void LayersOfOneId_AreEachShownWithTheParametersOfBoth()
+        {
+            using (var host = new HostModel())
+            {
+                SetElement(host, 3, new Element
+                {
+                    Layers = new List<Layer>
+                    {
+                        new Layer { LayerId = "1", Name = "Облицовка", Parameters = { new Parameter { Name = "Толщина", Value = "120", Unit = "мм" } } },
+                        new Layer { LayerId = "1", Name = "Утеплитель", Parameters = { new Parameter { Name = "Толщина", Value = "50", Unit = "мм" } } },
+                    },
+                    Norms = new List<Norm> { new Norm { Code = "15-01-019-01", Name = "Облицовка", LayerId = "1" } },
+                });
+                var panel = new NormsPanelViewModel();
+
+                Select(host, panel, 3);
+
+                Assert.Equal(new[] { "Облицовка", "Утеплитель" }, panel.LayersNorms.Select(l => l.ElementInfo));
+                Assert.Equal(new[] { "Толщина 120 мм", "Толщина 50 мм" }, panel.LayersNorms[1].Params.Select(p => $"{p.Name} {p.Value} {p.NormUnit}"));
+            }
+        }
+
+        [Fact]
         public void SeveralElements_CountAndCommonEstimateNo_TheOneElementShownBeforeIsCleared()
         {
             using (var host = new HostModel())

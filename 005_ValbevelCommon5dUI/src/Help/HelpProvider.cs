@@ -13,6 +13,11 @@ namespace Valbevel.Common5d.UI.Help
 {
    public static class HelpProvider
    {
+      /// <summary>
+      /// The owner window of the help, made on the first F1.
+      /// </summary>
+      private static WinFormsForm _helpOwner;
+
       #region Constructors
       /// <summary>
       /// Class-level binding on FrameworkElement: the Help command (F1) from any element reaches
@@ -87,8 +92,8 @@ namespace Valbevel.Common5d.UI.Help
          var topicId = FindTopicId(target);
          var filename = FindFilename(target);
          // A WinForms form with a created handle serves as the owner window that ShowHelp
-         // requires.
-         var owner = new WinFormsForm();
+         // requires; one form serves every call.
+         var owner = _helpOwner ??= new WinFormsForm();
          owner.CreateControl();
 
          if (topicId != null)

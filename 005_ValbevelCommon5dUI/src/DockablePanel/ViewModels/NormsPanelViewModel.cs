@@ -220,9 +220,12 @@ namespace Valbevel.Common5d.UI.DockablePanel.ViewModels
             layerParameters.Add(paramVm);
           }
 
-          // Dictionary.Add throws if two layers share the same id, including two layers whose ids
-          // both fail to parse.
-          layerParamDict.Add(layerId, layerParameters);
+          // Layers that share an id (two whose ids both fail to parse, say) share their parameters,
+          // as they share their norms below.
+          if (layerParamDict.TryGetValue(layerId, out var sameIdParameters))
+            sameIdParameters.AddRange(layerParameters);
+          else
+            layerParamDict.Add(layerId, layerParameters);
         }
       }
 
@@ -258,7 +261,7 @@ namespace Valbevel.Common5d.UI.DockablePanel.ViewModels
       _layersNorms = new List<NormsProxyViewModel>();
 
       // собираем нормы + параметры для слоёв
-      if (layerNorms.Count > 0 || layerParamDict.Count > 0)
+      if ((layerNorms.Count > 0 || layerParamDict.Count > 0) && element.Layers != null)
       {
         // Walks element.Layers rather than the dictionaries so layers appear in the element's
         // order; norms whose layer id matches no layer are not shown.

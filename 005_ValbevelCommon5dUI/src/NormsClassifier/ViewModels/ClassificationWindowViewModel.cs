@@ -221,6 +221,8 @@ public class ClassificationWindowViewModel : BaseWindowViewModel<ClassificationW
    /// </summary>
    private void UpdateClassification()
    {
+      // The choice made in the previous tree is not an entry of the new one.
+      SelectedItem = null;
       // Собственно иерархия, которую потом будет отображать дерево элементов
       var classificationTree = BuildClassificationTree(ReadVmClassification(Classificator));
       
