@@ -577,7 +577,7 @@ namespace CadLib5dPlugin
                 BaseDate = pars.FirstOrDefault(p => string.Equals(p.ParamDef.Name, Constants.MetadataBaseDateParamName))?.Value as string,
                 PriceDate = pars.FirstOrDefault(p => string.Equals(p.ParamDef.Name, Constants.MetadataPriceDateParamName))?.Value as string,
                 Sections = sections,
-                LegalName = pars.FirstOrDefault(p => string.Equals(p.ParamDef.Name, "5D_LEGAL_NAME"))?.Value as string
+                LegalName = pars.FirstOrDefault(p => string.Equals(p.ParamDef.Name, Constants.MetadataLegalNameParamName))?.Value as string
             };
         }
 
@@ -599,9 +599,9 @@ namespace CadLib5dPlugin
                     Constants.MetadataPriceDateParamCaption);
                 Library.SetParameter(projObj, Constants.MetadataPriceDateParamName, metaData.PriceDate);
 
-                Library.EnsureMetadataParamExists("5D_LEGAL_NAME",
-                    "Юридическое название организации");
-                Library.SetParameter(projObj, "5D_LEGAL_NAME", metaData.LegalName);
+                Library.EnsureMetadataParamExists(Constants.MetadataLegalNameParamName,
+                    Constants.MetadataLegalNameParamCaption);
+                Library.SetParameter(projObj, Constants.MetadataLegalNameParamName, metaData.LegalName);
 
                 var intervalMetadataParamName = Constants.MetadataSectionsParamName;
                 var intervalMetadataParamCaption = Constants.MetadataSectionsParamCaption;
@@ -652,7 +652,7 @@ namespace CadLib5dPlugin
                 if (priceDateParamId > 0)
                     paramDefs.Add(new idParamDef(priceDateParamId));
 
-                var legalNameParamId = Library.GetParamDefId("5D_LEGAL_NAME");
+                var legalNameParamId = Library.GetParamDefId(Constants.MetadataLegalNameParamName);
                 if (legalNameParamId > 0)
                     paramDefs.Add(new idParamDef(legalNameParamId));
 
