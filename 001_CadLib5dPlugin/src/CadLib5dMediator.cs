@@ -565,9 +565,7 @@ namespace CadLib5dPlugin
             // Assumes the project object always has a parameter entry, because First() throws
             // otherwise.
             var pars = Library.GetObjectsParameters(new List<int> {projObj.idObject}).Values.First();
-            var intervalMetadataParamName = Constants.MetadataSectionsParamName;
-            var intervalMetadataCntParamName = Constants.MetadataSectionsParamCntName;
-            var sectionsStr = GetCompositeParameter(projObj, intervalMetadataParamName, intervalMetadataCntParamName);
+            var sectionsStr = GetCompositeParameter(projObj, Constants.MetadataSectionsParamName, Constants.MetadataSectionsParamCntName);
             // Blank or missing sections produce null, not an empty list.
             var sections = string.IsNullOrWhiteSpace(sectionsStr) ? null : XmlUtils.DeserializeFromXml<List<Section>>(sectionsStr);
             return new NormsMetaData()
@@ -603,20 +601,16 @@ namespace CadLib5dPlugin
                     Constants.MetadataLegalNameParamCaption);
                 Library.SetParameter(projObj, Constants.MetadataLegalNameParamName, metaData.LegalName);
 
-                var intervalMetadataParamName = Constants.MetadataSectionsParamName;
-                var intervalMetadataParamCaption = Constants.MetadataSectionsParamCaption;
-                var intervalMetadataCntParamName = Constants.MetadataSectionsParamCntName;
-                
                 // An empty or null section list deletes the stored sections instead of writing
                 // empty XML.
                 if (metaData.Sections?.Count > 0)
                 {
                     var sectionsXml = XmlUtils.SerializeToXml(metaData.Sections);
-                    SetCompositeParameter(projObj, sectionsXml, intervalMetadataParamName, intervalMetadataParamCaption, intervalMetadataCntParamName);
+                    SetCompositeParameter(projObj, sectionsXml, Constants.MetadataSectionsParamName, Constants.MetadataSectionsParamCaption, Constants.MetadataSectionsParamCntName);
                 }
                 else
                 {
-                    RemoveCompositeParameter(projObj, intervalMetadataParamName, intervalMetadataCntParamName);
+                    RemoveCompositeParameter(projObj, Constants.MetadataSectionsParamName, Constants.MetadataSectionsParamCntName);
                 }
             }
             catch (Exception ex)
@@ -1173,14 +1167,12 @@ namespace CadLib5dPlugin
 
         private IEnumerable<CLibParamDefInfo> GetCostsParamDefs()
         {
-            var costsParamDefs = GetParamDefsByCategory(Constants.CostsName);
-            return costsParamDefs;
+            return GetParamDefsByCategory(Constants.CostsName);
         }
 
         private IEnumerable<CLibParamDefInfo> GetNormsParamDefs()
         {
-            var normsParamDefs = GetParamDefsByCategory(Constants.NormsName);
-            return normsParamDefs;
+            return GetParamDefsByCategory(Constants.NormsName);
         }
 
         private IEnumerable<CLibParamDefInfo> GetParamDefsByCategory(string categoryName)
@@ -1226,7 +1218,7 @@ namespace CadLib5dPlugin
 
             // Исключаем параметры с нулевыми числовыми значениями
             double numericValue = 0;
-            if ("Text" != param.Type && double.TryParse(param.Value.ToString(), out numericValue) && numericValue == 0)
+            if ("Text" != param.Type && double.TryParse(param.Value, out numericValue) && numericValue == 0)
                 return false;
 
             return true;

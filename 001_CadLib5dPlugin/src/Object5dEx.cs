@@ -71,8 +71,7 @@ namespace CadLib5dPlugin
             }
 
             var xmlData = sb.ToString();
-            var retVal = XmlUtils.DeserializeFromXml<NormsElementProxy>(xmlData);
-            return retVal;
+            return XmlUtils.DeserializeFromXml<NormsElementProxy>(xmlData);
         }
         /// <summary>
         /// Извлекает расценку из Xml расценки, хранимоц в метаданных

@@ -60,7 +60,7 @@ namespace CadLib5dPlugin.Commands
 
             // A confirmed dialog with no selected item counts as cancelled, and the session path
             // is then left as it was.
-            if ((bool)vm.ShowDialog() && vm.SelectedItem != null)
+            if (vm.ShowDialog() && vm.SelectedItem != null)
             {
                 // Only a successful choice updates the remembered classifier path.
                 _sessionClassificatorPath = vm.Classificator;

@@ -16,8 +16,7 @@ namespace CadLib5dPlugin.Commands
 
             App5dRunner runner = new App5dRunner(pluginForm);
             // A null path starts the estimating application with no exported elements.
-            bool runnerResult = runner.Run5dApp(null);
-            return runnerResult ? Command5dResult.Succeeded : Command5dResult.Failed;
+            return runner.Run5dApp(null) ? Command5dResult.Succeeded : Command5dResult.Failed;
         }
     }
 }
