@@ -362,7 +362,7 @@ namespace CadLib5dPlugin
 
         public IEnumerable<int> GetExcludedModelStudioRootObjectIds()
         {
-            return this.GetIgnoredModelStuidoObjects()
+            return this.GetIgnoredModelStudioObjects()
                 .Select(obj => obj.idParentObject)
                 .Where(id => id != 0);
         }
@@ -488,7 +488,7 @@ namespace CadLib5dPlugin
         }
 
         // возвращаем нормы конструктива, у которых Norms 5d IGNORE установлено в 1
-        public IEnumerable<CLibObjectInfo> GetIgnoredModelStuidoObjects()
+        public IEnumerable<CLibObjectInfo> GetIgnoredModelStudioObjects()
         {
             // Null when the ignore parameter is not defined: then nothing is ignored.
             var filterList = CreateIgnoredObjectsWithModelStudioNormsFilter();
@@ -534,7 +534,7 @@ namespace CadLib5dPlugin
 
         public Dictionary<int, string> GetEstimateNoByObjectId()
         {
-            var uidDict = new Dictionary<int, string>();
+            var estimateNoByLinkId = new Dictionary<int, string>();
 
             var objects5d = Get5dObjectsEx(null, XmlSettings.Settings.ModelStudioNorms);
             // LinkId values are unique after the grouping in Get5dObjectsEx, so ToDictionary
@@ -546,17 +546,17 @@ namespace CadLib5dPlugin
                 var norms = obj5d.GetNorms();
                 if (!string.IsNullOrWhiteSpace(norms?.EstimateNo))
                 {
-                    uidDict[obj5d.LinkId] = norms.EstimateNo;
+                    estimateNoByLinkId[obj5d.LinkId] = norms.EstimateNo;
                 }
                 else
                 {
                     // Every linked object gets an entry, with an empty string when there is no
                     // estimate number.
-                    uidDict[obj5d.LinkId] = string.Empty;
+                    estimateNoByLinkId[obj5d.LinkId] = string.Empty;
                 }
             }
 
-            return uidDict;
+            return estimateNoByLinkId;
         }
 
         public NormsMetaData GetMetaData5d()
@@ -1128,11 +1128,11 @@ namespace CadLib5dPlugin
 
                 // Work objects are dropped, and the remaining resource children are expanded
                 // recursively and appended.
-                var childrenResurcesObjects = childrenObjectsLookup[false].Where(o =>
+                var childrenResourceObjects = childrenObjectsLookup[false].Where(o =>
                     !string.Equals(o.Name, Constants.WORKS_ENTITY_NAME, StringComparison.CurrentCultureIgnoreCase));
 
                 result.AddRange(ExtendSelectionWithChildren(
-                    childrenResurcesObjects,
+                    childrenResourceObjects,
                     allChildrenObjects,
                     additionalObjectIds,
                     ref parametricDict,
