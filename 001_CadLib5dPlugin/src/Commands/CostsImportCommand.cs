@@ -98,8 +98,8 @@ namespace CadLib5dPlugin.Commands
         /// </summary>
         private CostsUpdateMode? GetCostsUpdateMode()
         {
-            var lib = new CadLib5dMediator(_pluginForm.Library, _pluginForm.MainForm.UnmanagedDB);
-            if (lib.GetObjectsWithCosts().Any())
+            var mediator = new CadLib5dMediator(_pluginForm.Library, _pluginForm.MainForm.UnmanagedDB);
+            if (mediator.GetObjectsWithCosts().Any())
             {
                 var updateCostsView = new UpdateCostsSelectionView();
                 updateCostsView.SetParentProcessMainWindowAsOwner();

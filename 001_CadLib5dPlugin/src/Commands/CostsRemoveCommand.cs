@@ -28,8 +28,8 @@ namespace CadLib5dPlugin.Commands
         {
             try
             {
-                var lib = new CadLib5dMediator(_pluginForm.Library, _pluginForm.MainForm.UnmanagedDB);
-                var objectsWithCosts = lib.GetObjectsWithCosts();
+                var mediator = new CadLib5dMediator(_pluginForm.Library, _pluginForm.MainForm.UnmanagedDB);
+                var objectsWithCosts = mediator.GetObjectsWithCosts();
                 if (!objectsWithCosts.Any())
                 {
                     MessageBox.Show("В проекте не найдены элементы со сметными показателями!",
@@ -37,7 +37,7 @@ namespace CadLib5dPlugin.Commands
                     return Command5dResult.Cancelled;
                 }
 
-                var selectionUtils = new SelectionUtils(lib, _pluginForm.MainForm);
+                var selectionUtils = new SelectionUtils(mediator, _pluginForm.MainForm);
                 var selectedObjects = selectionUtils.GetSelectedObjects();
                 var hasSelectedObjects = selectedObjects.Any();
 
@@ -53,7 +53,7 @@ namespace CadLib5dPlugin.Commands
                     return Command5dResult.Cancelled;
                 }
 
-                var importer = new CostsImporter(lib);
+                var importer = new CostsImporter(mediator);
                 if (hasSelectedObjects)
                 {
                     importer.RemoveCosts(selectedObjects);
@@ -64,7 +64,7 @@ namespace CadLib5dPlugin.Commands
                     importer.RemoveCosts(objectsWithCosts);
 
                     // remove definition of specific costs attributes defined for document
-                    lib.RemoveCostsParamDefs();
+                    mediator.RemoveCostsParamDefs();
                 }
 
                 return Command5dResult.Succeeded;

@@ -36,8 +36,8 @@ namespace CadLib5dPlugin.Commands
         {
             try
             {
-                var lib = new CadLib5dMediator(_pluginForm.Library, _pluginForm.MainForm.UnmanagedDB);
-                var objectsWithCosts = lib.GetObjectsWithCosts();
+                var mediator = new CadLib5dMediator(_pluginForm.Library, _pluginForm.MainForm.UnmanagedDB);
+                var objectsWithCosts = mediator.GetObjectsWithCosts();
                 if (!objectsWithCosts.Any())
                 {
                     MessageBox.Show("В проекте не найдены элементы со сметными показателями!",
@@ -45,10 +45,10 @@ namespace CadLib5dPlugin.Commands
                     return Command5dResult.Cancelled;
                 }
 
-                var selectionUtils = new SelectionUtils(lib, _pluginForm.MainForm);
+                var selectionUtils = new SelectionUtils(mediator, _pluginForm.MainForm);
                 var selectedObjects = selectionUtils.GetSelectedObjects();
 
-                var importer = new CostsImporter(lib);
+                var importer = new CostsImporter(mediator);
                 // Selected elements that have no indicators give an empty result, which leads to
                 // the warning below rather than a fallback to all elements.
                 var costs = selectedObjects.Any()
