@@ -217,7 +217,7 @@ namespace CadLib5dPlugin.Norms
         /// Stores a ZIP package already turned into text as a Document record. Any exception is
         /// logged and reported as Failed.
         /// </summary>
-        private Command5dResult SaveZipToDb(string base64Zip, string description)
+        private Command5dResult SaveZipToDb(string hexZip, string description)
         {
             try
             {
@@ -248,7 +248,7 @@ namespace CadLib5dPlugin.Norms
                         UserName = Environment.MachineName + " # " + Environment.UserName,
                         Type = RecordData5dType.InZip,
                         Description = description,
-                        DataXml = base64Zip,
+                        DataXml = hexZip,
                     };
 
                     // This is logged before SaveChanges, so a failed insert still leaves the
@@ -519,7 +519,7 @@ namespace CadLib5dPlugin.Norms
                 using (var dbContext =
                        new Database5dContext(connStr, settings.Db5dType, Constants.ContextKey))
                 {
-                    var of = new RecordData5d
+                    var recordData = new RecordData5d
                     {
                         ProjectName = projectName,
                         ProjectId = _cadLibMediator.GetDatabaseUid(),
@@ -531,12 +531,12 @@ namespace CadLib5dPlugin.Norms
                     };
 
                     Log.Information("Сохранение XML в БД. CADLibProjectName={CADLibProjectName}, CADLibProjectId={CADLibProjectId}, RootObjectId={RootObjectId}, RootObjectName={RootObjectName}, RecordType={RecordType}, RecordUser={RecordUser}",
-                        projectName, of.ProjectId, projectObject.idObject, projectObject.Name, of.Type, of.UserName);
+                        projectName, recordData.ProjectId, projectObject.idObject, projectObject.Name, recordData.Type, recordData.UserName);
 
-                    dbContext.RecordData.Add(of);
+                    dbContext.RecordData.Add(recordData);
                     dbContext.SaveChanges();
                     Log.Information("XML сохранен в БД. RecordId={RecordId}, CADLibProjectId={CADLibProjectId}",
-                        of.id, of.ProjectId);
+                        recordData.id, recordData.ProjectId);
                 }
             }
             catch (Exception e)
