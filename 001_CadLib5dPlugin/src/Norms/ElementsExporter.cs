@@ -1613,10 +1613,10 @@ namespace CadLib5dPlugin.Norms
             var hasUnit = !string.IsNullOrWhiteSpace(paramUnit);
             // Cable-related parameters always get the extended message with export name and
             // comment, whether or not a unit was found.
-            var shouldLog = ContainsIgnoreCase(name, "CABEL") || ContainsIgnoreCase(name, "CABLE") ||
+            var isCableParam = ContainsIgnoreCase(name, "CABEL") || ContainsIgnoreCase(name, "CABLE") ||
                             ContainsIgnoreCase(caption, "кабель") || ContainsIgnoreCase(paramName, "кабель");
 
-            if (hasUnit && !shouldLog)
+            if (hasUnit && !isCableParam)
             {
                 Log.Debug("5D XML export unit resolved: ParamId={ParamId}, Name={ParamName}, Caption={ParamCaption}, ExportType={ExportType}, ExportUnit={ExportUnit}, Value={ParamValue}. {UnitDiagnostics}",
                     par.ParamDef?.Id,
@@ -1627,7 +1627,7 @@ namespace CadLib5dPlugin.Norms
                     paramValue,
                     unitDiagnostics);
             }
-            else if (!hasUnit && !shouldLog)
+            else if (!hasUnit && !isCableParam)
             {
                 Log.Debug("5D XML export unit unresolved: ParamId={ParamId}, Name={ParamName}, Caption={ParamCaption}, ExportName={ExportName}, ExportType={ExportType}, Value={ParamValue}, ParamComment={ParamComment}. {UnitDiagnostics}",
                     par.ParamDef?.Id,
@@ -1639,7 +1639,7 @@ namespace CadLib5dPlugin.Norms
                     par.Comment,
                     unitDiagnostics);
             }
-            else if (shouldLog && hasUnit)
+            else if (isCableParam && hasUnit)
             {
                 Log.Debug("5D XML export unit resolved: ParamId={ParamId}, Name={ParamName}, Caption={ParamCaption}, ExportName={ExportName}, ExportType={ExportType}, ExportUnit={ExportUnit}, Value={ParamValue}, ParamComment={ParamComment}. {UnitDiagnostics}",
                     par.ParamDef?.Id,
@@ -1652,7 +1652,7 @@ namespace CadLib5dPlugin.Norms
                     par.Comment,
                     unitDiagnostics);
             }
-            else if (shouldLog)
+            else if (isCableParam)
             {
                 Log.Debug("5D XML export unit diagnostics: ParamId={ParamId}, Name={ParamName}, Caption={ParamCaption}, ExportName={ExportName}, ExportType={ExportType}, ExportUnit={ExportUnit}, Value={ParamValue}, ParamComment={ParamComment}. {UnitDiagnostics}",
                     par.ParamDef?.Id,
