@@ -808,7 +808,7 @@ namespace CadLib5dPlugin.Norms
 
             // Empty metadata strings are stored as null. The timestamp uses dots in the time part
             // as well, HH.mm.ss.
-            var doc5d = new Valbevel.Common5d.Norms.Document
+            return new Valbevel.Common5d.Norms.Document
             {
                 Status = DocumentStatus.New,
                 DateTime = DateTime.Now.ToString("dd.MM.yyyy HH.mm.ss"),
@@ -820,8 +820,6 @@ namespace CadLib5dPlugin.Norms
                 Sections = dataMetaData.Sections,
                 LegalName = string.IsNullOrEmpty(dataMetaData.LegalName) ? null : dataMetaData.LegalName,
             };
-
-            return doc5d;
         }
 
         private System.Collections.Generic.IEnumerable<string> GetEstimateNos(IEnumerable<Object5dEx> objects5d)
@@ -1739,9 +1737,7 @@ namespace CadLib5dPlugin.Norms
                 return cachedUnit;
             }
 
-            var unit = string.Empty;
-
-            unit = GetMeasureUnitById(paramDef.midMeasureUnit);
+            var unit = GetMeasureUnitById(paramDef.midMeasureUnit);
 
             if (string.IsNullOrEmpty(unit))
             {
