@@ -828,13 +828,13 @@ namespace CadLib5dPlugin.Norms
 
             foreach (var obj5d in objects5d)
             {
-                var opv = obj5d.GetNorms();
-                if (string.IsNullOrWhiteSpace(opv?.EstimateNo))
+                var proxy5d = obj5d.GetNorms();
+                if (string.IsNullOrWhiteSpace(proxy5d?.EstimateNo))
                 {
                     continue;
                 }
 
-                res.Add(opv.EstimateNo);
+                res.Add(proxy5d.EstimateNo);
             }
 
             // Distinct compares ordinally and nothing is trimmed. Numbers that differ only in case
