@@ -335,9 +335,9 @@ namespace CadLib5dPlugin.Norms
         foreach (string filePath in Directory.GetFiles(tempExtractDir, "*", SearchOption.AllDirectories))
         {
           string relativePath = filePath.Substring(tempExtractDir.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-          string tempFilePath = Path.Combine(targetDir, relativePath);
+          string targetFilePath = Path.Combine(targetDir, relativePath);
 
-          if (File.Exists(tempFilePath) && !overwriteAll)
+          if (File.Exists(targetFilePath) && !overwriteAll)
           {
             if (!promptShown)
             {
@@ -357,11 +357,11 @@ namespace CadLib5dPlugin.Norms
               continue;
           }
 
-          string dirName = Path.GetDirectoryName(tempFilePath);
+          string dirName = Path.GetDirectoryName(targetFilePath);
           if (!Directory.Exists(dirName))
             Directory.CreateDirectory(dirName);
 
-          File.Copy(filePath, tempFilePath, true);
+          File.Copy(filePath, targetFilePath, true);
         }
 
         return Command5dResult.Succeeded;
