@@ -161,26 +161,26 @@ public class SpecificationReportConverter
     /// each child group gets its own copy, so siblings never see each other's values. rowIndex is
     /// shared so numbering runs on across the whole table.
     /// </summary>
-    private static List<Valbevel.Common5d.Norms.Specifications.Row> CreateGroup5d(Group tableToGroup, IReadOnlyList<ProfileField> groupFields, ref List<string> groupFieldValues, ref int rowIndex)
+    private static List<Valbevel.Common5d.Norms.Specifications.Row> CreateGroup5d(Group gr, IReadOnlyList<ProfileField> groupFields, ref List<string> groupFieldValues, ref int rowIndex)
     {
         var result = new List<Valbevel.Common5d.Norms.Specifications.Row>();
 
         if (groupFields != null && groupFields.Any())
         {
-            var field = groupFields.FirstOrDefault(f => string.Equals(f.Caption, tableToGroup.Caption, StringComparison.InvariantCultureIgnoreCase));
+            var field = groupFields.FirstOrDefault(f => string.Equals(f.Caption, gr.Caption, StringComparison.InvariantCultureIgnoreCase));
             if (field == null)
             {
-                Log.Error($"Something wrong in specification profiile: Group field {tableToGroup.Caption} not found");
+                Log.Error($"Something wrong in specification profiile: Group field {gr.Caption} not found");
             }
 
             // The value is recorded even when no matching profile field was found, so the count
             // stays tied to nesting depth.
-            groupFieldValues.Add(tableToGroup.Value);
+            groupFieldValues.Add(gr.Value);
         }
 
-        if (tableToGroup.Groups?.Any() ?? false)
+        if (gr.Groups?.Any() ?? false)
         {
-            foreach (var group in tableToGroup.Groups)
+            foreach (var group in gr.Groups)
             {
                 var groups = new List<string>();
                 groups.AddRange(groupFieldValues);
@@ -189,7 +189,7 @@ public class SpecificationReportConverter
             }
         }
 
-        if (tableToGroup.Rows?.Any() ?? false)
+        if (gr.Rows?.Any() ?? false)
         {
             // Each row's leading cells must line up with the hidden group columns; a depth that
             // differs from the group field count only logs, and rows are still emitted misaligned.
@@ -198,7 +198,7 @@ public class SpecificationReportConverter
                 Log.Error("Something wrong in specification profiile: Group fields count mismatch groups count.");
             }
 
-            foreach (var row in tableToGroup.Rows)
+            foreach (var row in gr.Rows)
             {
                 result.Add(CreateRow5d(row, groupFieldValues, rowIndex++));
             }
