@@ -83,10 +83,10 @@ internal class SpecificationsManager
             SpecificationsManager.CleanupDatabaseReports(library, newRepInfo);
 
             // Глобальный фильтр обновляем в основной информации о спецификации.
-            var profileName = SpecificationCreator.GetReportProfileInfo(profile);
-            // profileName comes from the loaded profile, not from the source object name.
-            specificationReport.ProfileInfo = profileName;
-            specificationReport.DisplayName = profileName.Name?.Replace("_for5d", string.Empty);
+            var profileInfo = SpecificationCreator.GetReportProfileInfo(profile);
+            // The display name comes from the loaded profile, not from the source object name.
+            specificationReport.ProfileInfo = profileInfo;
+            specificationReport.DisplayName = profileInfo.Name?.Replace("_for5d", string.Empty);
 
             return specificationReport;
         }
