@@ -127,7 +127,7 @@ namespace CadLib5dPlugin.Specifications {
                         }
                     } else {
                         // A newly created application attribute gets 4 too.
-                        applicationAttribute = formatNode.OwnerDocument.CreateAttribute((applicationAttributeName));
+                        applicationAttribute = formatNode.OwnerDocument.CreateAttribute(applicationAttributeName);
 
                         formatNode.Attributes.Append(applicationAttribute);
                         applicationAttribute.InnerText = "4";
