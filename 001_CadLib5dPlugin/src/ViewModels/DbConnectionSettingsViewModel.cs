@@ -269,8 +269,7 @@ namespace CadLib5dPlugin.ViewModels
                         var pwd = StringEncryptor.Decrypt(pair.Last().Trim(), Environment.MachineName + " # " + Environment.UserName);
                         for (int i = 0; i < pwd.Length; i++)
                         {
-                            char c = pwd[i];
-                            Password.AppendChar(c);
+                            Password.AppendChar(pwd[i]);
                         }
 
                         break;
