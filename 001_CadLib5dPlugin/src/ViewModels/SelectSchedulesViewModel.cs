@@ -63,7 +63,7 @@ namespace CadLib5dPlugin.ViewModels {
                     missingSchedules.Add(checkedSchedule);
                 }
             }
-            return missingSchedules.ToList();
+            return missingSchedules;
         }
 
         private void OnSchedulePropertyChanged(object sender, PropertyChangedEventArgs e) {
