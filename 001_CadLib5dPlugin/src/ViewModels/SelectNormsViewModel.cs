@@ -199,12 +199,12 @@ namespace CadLib5dPlugin.ViewModels {
                 }
                 var objEst = _cadLibMediator.GetEstimateNoByObjectId();
                 // Objects whose id has no estimate number are left out of every group.
-                foreach (var elemId in _selectionCache[NormsSelectionMode.SelectWith]) {
-                    if (objEst.ContainsKey(elemId.idObject)) {
-                        if (_estNoDict.ContainsKey(objEst[elemId.idObject])) {
-                            _estNoDict[objEst[elemId.idObject]].Add(elemId);
+                foreach (var objectInfo in _selectionCache[NormsSelectionMode.SelectWith]) {
+                    if (objEst.ContainsKey(objectInfo.idObject)) {
+                        if (_estNoDict.ContainsKey(objEst[objectInfo.idObject])) {
+                            _estNoDict[objEst[objectInfo.idObject]].Add(objectInfo);
                         } else {
-                            _estNoDict[objEst[elemId.idObject]] = new List<CLibObjectInfo> {elemId};
+                            _estNoDict[objEst[objectInfo.idObject]] = new List<CLibObjectInfo> {objectInfo};
                         }
                     }
                 }
