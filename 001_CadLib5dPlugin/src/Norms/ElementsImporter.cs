@@ -187,9 +187,9 @@ namespace CadLib5dPlugin.Norms
             try
             {
               ZipExportUtils.HexToZip(recData.DataXml, tempZipPath);
-              var resultMsg = TryExtractZipPackage(tempZipPath, out xml5d);
-              if (resultMsg != Command5dResult.Succeeded)
-                return resultMsg;
+              var extractResult = TryExtractZipPackage(tempZipPath, out xml5d);
+              if (extractResult != Command5dResult.Succeeded)
+                return extractResult;
             }
             finally
             {
@@ -502,7 +502,7 @@ namespace CadLib5dPlugin.Norms
     /// </summary>
     private Command5dResult LoadNorms(Valbevel.Common5d.Norms.Document doc5d, Valbevel.Common.Interfaces.IProgressIndicator progressIndicator = null)
     {
-      Command5dResult resMsg = Command5dResult.Succeeded;
+      Command5dResult res = Command5dResult.Succeeded;
       try
       {
         // The count and ignore parameters are ensured and the metadata is saved before any element
@@ -595,9 +595,9 @@ namespace CadLib5dPlugin.Norms
       catch (Exception ex)
       {
         Log.Error(ex, "Failed to load norms");
-        resMsg = Command5dResult.Failed;
+        res = Command5dResult.Failed;
       }
-      return resMsg;
+      return res;
     }
 
     private bool SaveMetadata(Valbevel.Common5d.Norms.Document doc5d)
