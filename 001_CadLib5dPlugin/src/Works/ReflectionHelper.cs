@@ -27,7 +27,7 @@ namespace CadLib5dPlugin.Works
         /// <summary>
         /// The same sentinel typed as MethodInfo, so one reference compares equal in both caches.
         /// </summary>
-        private static readonly MethodInfo NotFoundMethod = (MethodInfo)(object)NotFoundMember;
+        private static readonly MethodInfo NotFoundMethod = (MethodInfo)NotFoundMember;
 
         private static void NotFoundSentinel() { }
 
@@ -45,9 +45,9 @@ namespace CadLib5dPlugin.Works
                 // fields at each stage. Of several properties of the name (overloaded indexers, a
                 // shadowed property) the first is taken.
                 member = type.GetProperties(InstanceMembers).FirstOrDefault(p => p.Name == memberName)
-                    ?? (MemberInfo?)type.GetField(memberName, InstanceMembers)
+                    ?? type.GetField(memberName, InstanceMembers)
                     ?? (MemberInfo?)type.GetProperties(InstanceMembers).FirstOrDefault(p => string.Equals(p.Name, memberName, StringComparison.OrdinalIgnoreCase))
-                    ?? (MemberInfo?)type.GetFields(InstanceMembers).FirstOrDefault(f => string.Equals(f.Name, memberName, StringComparison.OrdinalIgnoreCase));
+                    ?? type.GetFields(InstanceMembers).FirstOrDefault(f => string.Equals(f.Name, memberName, StringComparison.OrdinalIgnoreCase));
                 // Concurrent callers may both resolve and write; the result is the same, so the
                 // last write wins harmlessly.
                 MemberCache[(type, memberName)] = member ?? NotFoundMember;
