@@ -237,8 +237,7 @@ namespace CadLib5dPlugin.Works
                 return tableWorks;
             }
 
-            var merged = MergeWorkInfos(primaryWorks, tableWorks);
-            return merged;
+            return MergeWorkInfos(primaryWorks, tableWorks);
         }
 
         /// <summary>
@@ -1739,7 +1738,7 @@ namespace CadLib5dPlugin.Works
                     .ToList();
             }
 
-            var values = ReflectionConstants.LinkAliases
+            return ReflectionConstants.LinkAliases
                 .SelectMany(alias => ReflectionHelper.AsEnumerable(ReflectionHelper.GetMemberValue(work, alias)))
                 .Select(item =>
                 {
@@ -1753,8 +1752,6 @@ namespace CadLib5dPlugin.Works
                 .Where(id => id > 0)
                 .Distinct()
                 .ToList();
-
-            return values;
         }
 
         private DurationInfo GetDurationInfo(
