@@ -1913,7 +1913,7 @@ namespace CadLib5dPlugin.Works
 
         /// <summary>
         /// Counts Monday to Friday inclusive of both ends and never returns less than 1. Example:
-        /// Fri 2024-style span Fri..Mon gives 2 (Fri, Mon); Sat..Sun gives 0 weekdays, clamped to
+        /// Fri..Mon gives 2 (Fri, Mon); Sat..Sun gives 0 weekdays, clamped to
         /// 1. Holidays are not excluded.
         /// </summary>
         private static double CountWeekdaysInclusive(DateTime start, DateTime end)
