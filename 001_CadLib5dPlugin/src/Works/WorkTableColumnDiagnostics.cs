@@ -206,10 +206,7 @@ namespace CadLib5dPlugin.Works
       // The same attribute can be reached through several getters and members. Reference equality
       // removes duplicates even when the host type overrides Equals, and the list is capped at
       // 200.
-      List<object> attrs = EnumerateCustomAttributes(model, project).Where(delegate (object item)
-      {
-        return item != null;
-      }).Distinct(ReferenceEqualityComparer.Instance).Take(200).ToList();
+      List<object> attrs = EnumerateCustomAttributes(model, project).Where(item => item != null).Distinct(ReferenceEqualityComparer.Instance).Take(200).ToList();
 
       log.AppendLine("Custom attribute count found: " + attrs.Count);
       if (attrs.Count == 0)
@@ -272,18 +269,9 @@ namespace CadLib5dPlugin.Works
       // Capped at 300 entries, sorted by name and then parameter count so overloads end up next to
       // each other.
       MethodInfo[] methods = value.GetType().GetMethods(InstanceMembers)
-        .Where(delegate (MethodInfo method)
-      {
-        return IsInterestingMethodName(method.Name);
-      })
-        .OrderBy(delegate (MethodInfo method)
-      {
-        return method.Name;
-      })
-        .ThenBy(delegate (MethodInfo method)
-      {
-        return method.GetParameters().Length;
-      })
+        .Where(method => IsInterestingMethodName(method.Name))
+        .OrderBy(method => method.Name)
+        .ThenBy(method => method.GetParameters().Length)
         .Take(300)
         .ToArray();
 
@@ -305,10 +293,7 @@ namespace CadLib5dPlugin.Works
         return;
       }
 
-      foreach (MethodInfo method in model.GetType().GetMethods(InstanceMembers).Where(delegate (MethodInfo item)
-      {
-        return item.Name == "AddCustomAttribute";
-      }))
+      foreach (MethodInfo method in model.GetType().GetMethods(InstanceMembers).Where(item => item.Name == "AddCustomAttribute"))
       {
         log.AppendLine("  " + FormatMethod(method));
         foreach (ParameterInfo parameter in method.GetParameters())
@@ -334,14 +319,8 @@ namespace CadLib5dPlugin.Works
       }
 
       MemberInfo[] members = value.GetType().GetMembers(InstanceMembers)
-        .Where(delegate (MemberInfo member)
-      {
-        return member.Name.IndexOf("Column", StringComparison.OrdinalIgnoreCase) >= 0;
-      })
-        .OrderBy(delegate (MemberInfo member)
-      {
-        return member.Name;
-      })
+        .Where(member => member.Name.IndexOf("Column", StringComparison.OrdinalIgnoreCase) >= 0)
+        .OrderBy(member => member.Name)
         .Take(120)
         .ToArray();
 
@@ -378,14 +357,8 @@ namespace CadLib5dPlugin.Works
 
       Type type = value.GetType();
       int count = 0;
-      foreach (PropertyInfo property in type.GetProperties(InstanceMembers).Where(delegate (PropertyInfo item)
-      {
-        // Indexers are skipped because they cannot be read without an index.
-        return item.GetIndexParameters().Length == 0;
-      }).OrderBy(delegate (PropertyInfo item)
-      {
-        return item.Name;
-      }))
+      // Indexers are skipped because they cannot be read without an index.
+      foreach (PropertyInfo property in type.GetProperties(InstanceMembers).Where(item => item.GetIndexParameters().Length == 0).OrderBy(item => item.Name))
       {
         if (count >= maxMembers)
         {
@@ -402,10 +375,7 @@ namespace CadLib5dPlugin.Works
         count++;
       }
 
-      foreach (FieldInfo field in type.GetFields(InstanceMembers).OrderBy(delegate (FieldInfo item)
-      {
-        return item.Name;
-      }))
+      foreach (FieldInfo field in type.GetFields(InstanceMembers).OrderBy(item => item.Name))
       {
         if (count >= maxMembers)
         {
@@ -464,10 +434,7 @@ namespace CadLib5dPlugin.Works
       {
         "Custom", "Attribute", "Attr", "Column", "Work", "Project", "Row", "Cell", "Value", "Add", "Update", "Delete", "Remove", "Change", "Set", "Get", "Hide", "Show"
       };
-      return parts.Any(delegate (string part)
-      {
-        return name.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
-      });
+      return parts.Any(part => name.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0);
     }
 
     private static string FormatMethod(MethodInfo method)
@@ -611,18 +578,12 @@ namespace CadLib5dPlugin.Works
       // Of several properties of the name (overloaded indexers, a shadowed property) the first is
       // taken.
       PropertyInfo property = type.GetProperties(InstanceMembers).FirstOrDefault(item => item.Name == memberName)
-        ?? type.GetProperties(InstanceMembers).FirstOrDefault(delegate (PropertyInfo item)
-      {
-        return string.Equals(item.Name, memberName, StringComparison.OrdinalIgnoreCase);
-      });
+        ?? type.GetProperties(InstanceMembers).FirstOrDefault(item => string.Equals(item.Name, memberName, StringComparison.OrdinalIgnoreCase));
       if (property != null && property.GetIndexParameters().Length == 0)
         return TryGetPropertyValue(source, property);
 
       FieldInfo field = type.GetField(memberName, InstanceMembers)
-        ?? type.GetFields(InstanceMembers).FirstOrDefault(delegate (FieldInfo item)
-      {
-        return string.Equals(item.Name, memberName, StringComparison.OrdinalIgnoreCase);
-      });
+        ?? type.GetFields(InstanceMembers).FirstOrDefault(item => string.Equals(item.Name, memberName, StringComparison.OrdinalIgnoreCase));
       if (field != null)
         return TryGetFieldValue(source, field);
 
@@ -661,11 +622,8 @@ namespace CadLib5dPlugin.Works
       // Takes the first method whose name matches ignoring case and whose parameter count matches.
       // Overloads with the same count are not told apart by parameter types.
       MethodInfo method = target.GetType().GetMethods(InstanceMembers)
-        .FirstOrDefault(delegate (MethodInfo item)
-      {
-        return string.Equals(item.Name, methodName, StringComparison.OrdinalIgnoreCase)
-          && item.GetParameters().Length == arguments.Length;
-      });
+        .FirstOrDefault(item => string.Equals(item.Name, methodName, StringComparison.OrdinalIgnoreCase)
+          && item.GetParameters().Length == arguments.Length);
       if (method == null)
         return null;
 
