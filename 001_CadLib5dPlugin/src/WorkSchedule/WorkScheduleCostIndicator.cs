@@ -123,12 +123,10 @@ namespace CadLib5dPlugin.WorkSchedule
             if (proxy == null)
                 yield break;
 
-            var parameters = proxy.UserParameters;
-            foreach (var parameter in parameters ?? Enumerable.Empty<Parameter>())
+            foreach (var parameter in proxy.UserParameters ?? Enumerable.Empty<Parameter>())
                 yield return parameter;
 
-            var children = proxy.Children;
-            foreach (var child in children ?? Enumerable.Empty<NormsElementProxy>())
+            foreach (var child in proxy.Children ?? Enumerable.Empty<NormsElementProxy>())
             {
                 foreach (var parameter in GetAllUserParameters(child))
                     yield return parameter;
@@ -190,12 +188,10 @@ namespace CadLib5dPlugin.WorkSchedule
             if (proxy == null)
                 yield break;
 
-            var norms = proxy.Norms;
-            foreach (var norm in norms ?? Enumerable.Empty<Norm>())
+            foreach (var norm in proxy.Norms ?? Enumerable.Empty<Norm>())
                 yield return norm;
 
-            var children = proxy.Children;
-            foreach (var child in children ?? Enumerable.Empty<NormsElementProxy>())
+            foreach (var child in proxy.Children ?? Enumerable.Empty<NormsElementProxy>())
             {
                 foreach (var norm in EnumerateAllNorms(child))
                     yield return norm;
@@ -440,14 +436,11 @@ namespace CadLib5dPlugin.WorkSchedule
             {
                 // The norm line comes first and then one line per resource, as "code name" with
                 // blank parts left out; a norm or resource with neither gives an empty string.
-                var normText = string.Join(" ", new[] { norm.Code, norm.Name }.Where(item => !string.IsNullOrWhiteSpace(item)));
-                yield return normText;
+                yield return string.Join(" ", new[] { norm.Code, norm.Name }.Where(item => !string.IsNullOrWhiteSpace(item)));
 
-                var resources = norm.Resources;
-                foreach (var resource in resources ?? Enumerable.Empty<Resource>())
+                foreach (var resource in norm.Resources ?? Enumerable.Empty<Resource>())
                 {
-                    var resourceText = string.Join(" ", new[] { resource.Code, resource.Name }.Where(item => !string.IsNullOrWhiteSpace(item)));
-                    yield return resourceText;
+                    yield return string.Join(" ", new[] { resource.Code, resource.Name }.Where(item => !string.IsNullOrWhiteSpace(item)));
                 }
             }
         }
