@@ -183,8 +183,7 @@ namespace CadLib5dPlugin.Works
     {
       // TryInvoke gives null both for a missing method and for one that threw, so <null> here
       // cannot tell those two cases apart.
-      object rowExists = TryInvoke(view, "RowExists", 0);
-      log.AppendLine("WorkGanttView.RowExists(0): " + FormatValue(rowExists));
+      log.AppendLine("WorkGanttView.RowExists(0): " + FormatValue(TryInvoke(view, "RowExists", 0)));
       log.AppendLine("WorkGanttView.CurrentRowIndex: " + FormatValue(GetMemberValue(view, "CurrentRowIndex")));
       log.AppendLine("WorkGanttView.CurrentItem: " + FormatValue(GetMemberValue(view, "CurrentItem")));
       log.AppendLine("WorkGanttView.GetWork(0): " + FormatValue(TryInvoke(view, "GetWork", 0)));
@@ -503,12 +502,10 @@ namespace CadLib5dPlugin.Works
       if (source == null)
         return null;
 
-      Type sourceType = source.GetType();
-      if (sourceType.FullName == typeName)
+      if (source.GetType().FullName == typeName)
         return source;
 
-      object controls = GetMemberValue(source, "Controls");
-      foreach (object child in AsEnumerable(controls))
+      foreach (object child in AsEnumerable(GetMemberValue(source, "Controls")))
       {
         object found = FindControlByTypeName(child, typeName);
         if (found != null)
