@@ -166,8 +166,7 @@ namespace Valbevel.Common5d.Norms
             {
                 // A value that does not convert counts as 1, so it leaves the product unchanged
                 // instead of zeroing it.
-                var convert = s.ToDouble(out var d);
-                return convert ? d : 1;
+                return s.ToDouble(out var d) ? d : 1;
             }
         }
     }
