@@ -99,7 +99,7 @@ namespace Npgsql
                     var names = ((RowType)((CollectionType)groupBy.ResultType.EdmType).TypeUsage.EdmType).Properties;
                     var keys = groupBy.Keys.Select(Scalar).ToList();
                     var items = keys.Concat(groupBy.Aggregates.Select(Aggregate)).Select((s, i) => s + " AS " + Quote(names[i].Name));
-                    return "SELECT " + string.Join(", ", items) + " FROM " + Quote(groupBy.Input.Expression, groupBy.Input.VariableName)
+                    return "SELECT " + string.Join(", ", items) + " FROM " + From(groupBy.Input.Expression, groupBy.Input.VariableName)
                         + (keys.Count == 0 ? string.Empty : " GROUP BY " + string.Join(", ", keys));
                 case DbNewInstanceExpression rows:
                     // A collection of single values, as EF builds for "SELECT ... FROM (SELECT 1 AS X)".
@@ -109,9 +109,9 @@ namespace Npgsql
             }
         }
 
-        private string From(DbExpressionBinding binding) => Quote(binding.Expression, binding.VariableName);
+        private string From(DbExpressionBinding binding) => From(binding.Expression, binding.VariableName);
 
-        private string Quote(DbExpression relation, string variable)
+        private string From(DbExpression relation, string variable)
         {
             var source = relation is DbScanExpression ? Table(relation) : "(" + Select(relation) + ")";
             return source + " AS " + Quote(variable);
@@ -126,7 +126,7 @@ namespace Npgsql
             if (!(binding.Expression is DbSortExpression sort))
                 return From(binding);
             _aliases[sort.Input.VariableName] = binding.VariableName;
-            return Quote(sort.Input.Expression, binding.VariableName) + OrderBy(sort.SortOrder);
+            return From(sort.Input.Expression, binding.VariableName) + OrderBy(sort.SortOrder);
         }
 
         private string OrderBy(IList<DbSortClause> clauses) =>
