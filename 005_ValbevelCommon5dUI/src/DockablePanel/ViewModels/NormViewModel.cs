@@ -58,13 +58,13 @@ namespace Valbevel.Common5d.UI.DockablePanel.ViewModels
 
     private void OnViewCorrectionsCommand(object obj)
     {
-      var view = new NormCorrectionsViewModel
+      var viewModel = new NormCorrectionsViewModel
       {
         NormName = _source.Name,
         Corrections = _source.Corrections,
       };
 
-      view.ShowDialog();
+      viewModel.ShowDialog();
     }
   }
 }
