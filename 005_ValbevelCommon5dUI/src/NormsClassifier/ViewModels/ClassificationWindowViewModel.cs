@@ -273,17 +273,17 @@ public class ClassificationWindowViewModel : BaseWindowViewModel<ClassificationW
       var classificationKeys = _rengaElementClassificationKeys.ToList();
       // Keys still left in this copy after the pass are the ones reported below as absent from the
       // file, and any such key cancels the preselection.
-      var notExistsClassifications = new List<string>();
+      var shownClassifications = new List<string>();
       // Отображаем для каждого класса только ОДНУ классификацию максимальной длины
       foreach (var classificationItem in classificationTree)
-         classificationItem.UpdateClassificationList(ref classificationKeys, ref notExistsClassifications);
+         classificationItem.UpdateClassificationList(ref classificationKeys, ref shownClassifications);
 
       // Если выполняющаяся классификация содержит ключи, которых не существует в иерархии
       if (classificationKeys.Any())
       {
          // Сначала записываем отсутствующие
          foreach (var classificationKey in classificationKeys)
-            notExistsClassifications.Add($"{classificationKey} - ???");
+            shownClassifications.Add($"{classificationKey} - ???");
 
          // И сбрасываем предварительный выбор
          if (!string.IsNullOrEmpty(preSelectedItemName))
@@ -291,7 +291,7 @@ public class ClassificationWindowViewModel : BaseWindowViewModel<ClassificationW
       }
 
       // The selected key is the first listed one, or null when the list is empty.
-      ElementsClassification = notExistsClassifications;
+      ElementsClassification = shownClassifications;
       SelectedElementsClassification = ElementsClassification.FirstOrDefault();
 
       // Пытаемся выделить предварительно выбранную классификацию
