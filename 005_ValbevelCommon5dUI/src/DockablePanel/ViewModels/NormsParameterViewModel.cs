@@ -1,6 +1,5 @@
 using Valbevel.Common5d.Norms;
 using Valbevel.CommonUI.Mvvm;
-using System.IO.Packaging;
 namespace Valbevel.Common5d.UI.DockablePanel.ViewModels
 {
   /// <summary>
