@@ -25,7 +25,7 @@ namespace Valbevel.Common5d.Infrastructure.Database5d
 
 		/// <summary>
 		/// Название провайдера для SQL Server.
-		/// Должно совпадать с именем провайдера в SqlConfiguration.cs
+		/// Должно совпадать с именем провайдера в DbConfig5d.cs
 		/// </summary>
 		public static string MsSqlProvider => "System.Data.SqlClient";
 
