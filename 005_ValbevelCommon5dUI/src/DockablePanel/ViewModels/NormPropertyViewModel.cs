@@ -29,7 +29,7 @@ namespace Valbevel.Common5d.UI.DockablePanel.ViewModels
       public string Value { get; }
 
 		/// <summary>
-		/// Признак того что параметр с заданным именем не определен в списке параметров справочника или остальных параметров
+		/// Признак того что параметр с заданным именем определен в списке параметров справочника или остальных параметров
 		/// </summary>
 		public bool IsValid => string.IsNullOrEmpty(ErrorInfo);
 
